@@ -1,0 +1,130 @@
+/*
+ * Keeps one SignalR connection to the first listed server alive in a background loop and passes
+ * every server message to Promjena subscribers. Each pass rebuilds the hub URL from the player id
+ * and server list. When that URL changes, the pass replaces the connection, and it starts the
+ * connection whenever it is disconnected. Status text goes to Stanje, which both the loop and the
+ * connection callbacks write.
+ */
+using Microsoft.AspNetCore.SignalR.Client;
+
+namespace Alarms;
+
+public static class HubClient
+{
+    public const int Port = 8092;
+
+    public static event Action<string>? Promjena;
+
+    private sealed class RetryPolicy : IRetryPolicy
+    {
+        /// <summary>
+        /// It never returns null, so automatic reconnect never gives up. The delay is 2 s plus 5 s
+        /// per earlier attempt, capped at 60 s: counts 0, 1 and 2 give 2, 7 and 12 s, and from
+        /// count 12 on it stays at 60 s.
+        /// </summary>
+        public TimeSpan? NextRetryDelay(RetryContext r)
+            => TimeSpan.FromSeconds(Math.Min(60, 2 + r.PreviousRetryCount * 5));
+    }
+
+    /// <summary>Nakon 3 s spaja se na SignalR hub servera i javlja promjene preko <see cref="Promjena"/>; reconnect automatski.</summary>
+    internal static async Task RunAsync(CancellationToken r)
+    {
+        // The continuation swallows the cancellation, so a stop during the first wait falls
+        // through to the loop condition and exits.
+        await Task.Delay(3000, r).ContinueWith(_ => { });
+
+        // s is the current connection, t is the URL it was built for, and u counts consecutive
+        // failed passes for the back-off below.
+        HubConnection? s = null;
+        string? t = null;
+        var u = 0;
+        while (!r.IsCancellationRequested)
+        {
+            try
+            {
+                var v = Application.Platforma.A();
+                string? w = v.PlayerId > 0 && v.Serveri.Count > 0
+                    ? $"{Messages.Gc()}{v.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.GP()}{v.PlayerId}{Messages.Gp()}{Uri.EscapeDataString(Application.Platforma.Naziv + Messages.az() + Application.Platforma.Verzija)}"
+                    : null;
+                // A changed or now-null URL disposes the old connection, so the branch below
+                // builds a fresh one for the new address.
+                if (w != t && s != null) try { await s.DisposeAsync(); } catch { }
+                if (w != t) s = null;
+                t = w;
+                if (t == null) Stanje = Messages.GQ();
+                else if (s == null || s.State == HubConnectionState.Disconnected)
+                {
+                    // Handlers are attached only when a connection object is created, so
+                    // restarting a disconnected one never registers them twice.
+                    if (s == null)
+                    {
+                        s = new HubConnectionBuilder()
+                            .WithUrl(t)
+                            .WithAutomaticReconnect(new RetryPolicy())
+                            .Build();
+                        s.On(Messages.Gq(), (string m) =>
+                        {
+                            Log.LogInfo(Messages.GM() + m);
+                            Raise(m);
+                        });
+                        s.Reconnecting += _ =>
+                        {
+                            Stanje = Messages.Gm();
+                            return Task.CompletedTask;
+                        };
+                        s.Reconnected += _ =>
+                        {
+                            Stanje = Messages.GN();
+                            Log.LogInfo(Messages.Gn());
+                            Raise(Messages.GO());
+                            return Task.CompletedTask;
+                        };
+                        s.Closed += x =>
+                        {
+                            Stanje = Messages.Go() + (x != null ? Messages.p() + x.Message : Messages.L());
+                            return Task.CompletedTask;
+                        };
+                    }
+                    Stanje = Messages.GR();
+                    await s.StartAsync(r);
+                    Stanje = Messages.GN();
+                    u = 0;
+                    Log.FlushRepeats(Messages.Gr());
+                    Log.LogInfo($"{Messages.GS()}{v.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.Q()}");
+                    Raise(Messages.GO());  // prvo stanje/sadržaj odmah po uspostavi (ne čekati sljedeću promjenu)
+                }
+            }
+            catch (Exception x) when (!r.IsCancellationRequested)
+            {
+                u++;
+                Stanje = Messages.Gs() + x.Message;
+                Log.LogThrottled(Messages.Gr(), Messages.GT(), x);
+            }
+
+            // A live or reconnecting connection is rechecked every 60 s. Otherwise the wait grows
+            // with failures: u = 3 gives 30 s, and u of 30 or more caps at 300 s.
+            var t2 = s?.State == HubConnectionState.Connected || s?.State == HubConnectionState.Reconnecting
+                ? TimeSpan.FromSeconds(60)
+                : TimeSpan.FromSeconds(Math.Min(300, 10 * Math.Max(1, u)));
+            try { await Task.Delay(t2, r); } catch (OperationCanceledException) { }
+        }
+        if (s != null) try { await s.DisposeAsync(); } catch { }
+        Stanje = Messages.eT();
+    }
+
+    private static void Raise(string r)
+    {
+        try
+        {
+            // A throwing subscriber is logged below instead of escaping into the hub callback or
+            // the connect loop.
+            Promjena?.Invoke(r);
+        }
+        catch (Exception s)
+        {
+            Log.LogThrottled(Messages.bj(), Messages.bK(), s);
+        }
+    }
+
+    public static volatile string Stanje = Messages.bk();
+}

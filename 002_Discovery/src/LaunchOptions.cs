@@ -1,0 +1,43 @@
+/*
+ * Builds launch options from "--key=value" arguments; keys are case-insensitive and values lose
+ * surrounding spaces and quotes. The folder defaults to the program directory. When no port from 1
+ * to 65535 is given, the port comes from the folder's config file.
+ */
+namespace Discovery;
+
+internal sealed class LaunchOptions
+{
+    public string Folder;
+    public int Port;
+    public string? Snimak;
+
+    public static LaunchOptions ParseArgs(string[] argv)
+    {
+        var k = new LaunchOptions { Folder = AppContext.BaseDirectory };
+        foreach (string s in argv)
+        {
+            int r = s.IndexOf('=');
+            if (!s.StartsWith("--") || r < 0) continue;
+            string kljuc = s[2..r].ToLowerInvariant();
+            string vr = s[(r + 1)..].Trim().Trim('"');
+            if (kljuc == "folder") k.Folder = vr;
+            else if (kljuc == "port" && int.TryParse(vr, out int p) && p > 0 && p < 65536) k.Port = p;
+            else if (kljuc == "snapshot") k.Snimak = vr;
+        }
+        if (k.Port == 0) k.Port = ReadConfiguredPort(k.Folder);
+        return k;
+    }
+
+    private static int ReadConfiguredPort(string folder)
+    {
+        try
+        {
+            var x = new System.Xml.XmlDocument();
+            x.Load(Path.Combine(folder, "A6Dynamicradio.xml"));
+            if (int.TryParse(x.DocumentElement?.GetAttribute("port"), out int p) && p > 0 && p < 65536) return p;
+        }
+        catch { }
+        // A missing file, bad XML or an out-of-range port all end in 8090.
+        return 8090;
+    }
+}
