@@ -691,7 +691,7 @@ namespace Alarms
     /// </summary>
     /// <returns>(ukupno, slobodno) na disku koji sadrži ovaj folder, (0,0) u slučaju greške.</returns>
     public (long ukupno, long slobodno) GetDiskSpace() {
-      try { return Application.Platforma?.A(_root) ?? (0L, 0L); }
+      try { return Application.Platforma?.GetStorageUsage(_root) ?? (0L, 0L); }
       catch { return (0L, 0L); }
     }
 

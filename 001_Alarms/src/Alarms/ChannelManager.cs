@@ -420,7 +420,7 @@ namespace Alarms
         /// </summary>
         internal static void UpdateSchedules(List<KanalSemaDC> seme)
         {
-            if (!Scheduler.Update(seme))
+            if (!Scheduler.Apply(seme))
                 return;
             SyncService.Instance.NotifyChannelChanged();
             _probudi.Set();
@@ -912,7 +912,7 @@ namespace Alarms
             {
                 try
                 {
-                    host = Application.Platforma?.Get()?.StreamHost;
+                    host = Application.Platforma?.GetSettings()?.StreamHost;
                 }
                 catch
                 {

@@ -42,7 +42,7 @@ public static class HubClient
         {
             try
             {
-                var v = Application.Platforma.A();
+                var v = Application.Platforma.GetSettings();
                 string? w = v.PlayerId > 0 && v.Serveri.Count > 0
                     ? $"{Messages.Gc()}{v.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.GP()}{v.PlayerId}{Messages.Gp()}{Uri.EscapeDataString(Application.Platforma.Naziv + Messages.az() + Application.Platforma.Verzija)}"
                     : null;

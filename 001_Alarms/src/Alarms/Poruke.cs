@@ -77,7 +77,7 @@ public static class ParentalLock
             var pozicija = 0;
             // A missing platform, a null player or a throwing call all fall back to id 0, which
             // must match the id used when the stored hash was made.
-            try { pozicija = Application.Platforma?.A()?.PlayerId ?? 0; } catch { }
+            try { pozicija = Application.Platforma?.GetSettings()?.PlayerId ?? 0; } catch { }
             var hash = HashPin(pozicija, (unos ?? Messages.L()).Trim());
             // The stored hash is trimmed and compared ignoring case, so an uppercase or padded
             // stored value still matches.

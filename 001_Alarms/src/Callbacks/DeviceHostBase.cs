@@ -336,8 +336,8 @@ public abstract class DeviceHostBase : IPlatform
                 .ZvucnaKartica;
     }
 
-    public (long ukupno,
-        long slobodno)
+    public (long Total,
+        long Available)
         GetStorageUsage(string putanja)
     {
         string puna =

@@ -1,0 +1,1 @@
+// Placeholder: the WebView2 stand-in lands here.
