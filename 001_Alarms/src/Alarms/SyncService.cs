@@ -1,11 +1,12 @@
 /*
  * Keeps the player in step with the Player CMS server. Start runs a background loop and the hub
- * client; the loop runs one pass at start, on every wake-up (WakeUp, a hub message, a changed
- * channel, new statistics or audit entries) and otherwise every 60 seconds. A pass connects to the
- * first server of the settings that answers and goes through its steps in order: device
- * registration in device mode, licence, server time and alive, channels and schedules, settings and
- * state, playlists, track names, statistics and actions, files. A failed step is logged (throttled)
- * and the next pass tries it again. What a pass finds is reported through SyncState.
+ * client. The loop runs a full pass at start, on WakeUp (the web's "sync now", a hub message), on a
+ * changed channel and every 60 seconds; new statistics or audit entries wake a short pass that only
+ * sends them. A pass connects to the first server of the settings that answers and goes through
+ * its steps in order: device registration in device mode, licence, server time and alive, channels
+ * and schedules, settings and state, playlists, track names, statistics and actions, files. A
+ * failed step is logged (throttled) and the next pass tries it again. What a pass finds is
+ * reported through SyncState.
  */
 using Aria.Player;
 
@@ -35,6 +36,9 @@ internal sealed class SyncService
     /// </summary>
     private volatile bool _stanje = true;
 
+    /// <summary>1 kad je sljedeći prolaz pun (kanali, liste, fajlovi), a ne samo slanje.</summary>
+    private int _pun = 1;
+
     public void Start()
     {
         lock (_brava)
@@ -43,6 +47,7 @@ internal sealed class SyncService
             _cts = new CancellationTokenSource();
             var token = _cts.Token;
             _stanje = true;
+            _pun = 1;
             SyncState.Radi = true;
             HubClient.Promjena += NaPromjenu;
             _hub = Task.Run(() => HubClient.RunAsync(token));
@@ -65,12 +70,17 @@ internal sealed class SyncService
         }
     }
 
-    public void WakeUp() => _probudi.Set();
+    public void WakeUp()
+    {
+        Interlocked.Exchange(ref _pun, 1);
+        _probudi.Set();
+    }
 
+    /// <summary>Novi kanal traži javljanje stanja i pun prolaz, da stignu liste i fajlovi kanala.</summary>
     public void NotifyChannelChanged()
     {
         _stanje = true;
-        _probudi.Set();
+        WakeUp();
     }
 
     public void SignalStatisticsChanged() => _probudi.Set();
@@ -83,14 +93,16 @@ internal sealed class SyncService
     {
         while (!token.IsCancellationRequested)
         {
-            try { Prolaz(token); }
+            bool pun = Interlocked.Exchange(ref _pun, 0) == 1;
+            try { Prolaz(token, pun); }
             catch (Exception e) { Log.LogThrottled("Player CMS", "Player CMS: prolaz nije uspio", e); }
-            WaitHandle.WaitAny(new[] { _probudi, token.WaitHandle }, Razmak);
+            if (WaitHandle.WaitAny(new[] { _probudi, token.WaitHandle }, Razmak) == WaitHandle.WaitTimeout)
+                Interlocked.Exchange(ref _pun, 1);
         }
     }
 
-    /// <summary>Jedan prolaz sinhronizacije.</summary>
-    private void Prolaz(CancellationToken token)
+    /// <summary>Jedan prolaz sinhronizacije; kratki (pun false) samo šalje postavke, stanje, statistiku i akcije.</summary>
+    private void Prolaz(CancellationToken token, bool pun)
     {
         var platforma = Application.Platforma;
         var postavke = platforma.GetSettings();
@@ -99,6 +111,8 @@ internal sealed class SyncService
             SyncState.AliveGreska = "Nema servera u postavkama";
             return;
         }
+        // Bez broja plejera nema se šta slati.
+        if (!pun && DeviceLicense.BezPlejera) return;
         DeviceLicense.TryMigrate(postavke, platforma);
 
         using var veza = Povezi(postavke.Serveri);
@@ -168,17 +182,19 @@ internal sealed class SyncService
             return;
         }
 
-        Korak("kanali", () => Kanali(s));
+        if (pun) Korak("kanali", () => Kanali(s));
         Korak("postavke", () => Postavke(s));
         Korak("stanje", () => Stanje(s));
-
-        var kanali = KanaliZaListe();
-        var fajlovi = new HashSet<int>();
-        Korak("liste", () => Liste(s, kanali, fajlovi));
-        Korak("nazivi", () => Nazivi(s, fajlovi));
+        if (pun)
+        {
+            var kanali = KanaliZaListe();
+            var fajlovi = new HashSet<int>();
+            Korak("liste", () => Liste(s, kanali, fajlovi));
+            Korak("nazivi", () => Nazivi(s, fajlovi));
+        }
         Korak("statistika", () => Statistika(s));
         Korak("akcije", () => Akcije(s));
-        Korak("fajlovi", () => Fajlovi(s, postavke, token));
+        if (pun) Korak("fajlovi", () => Fajlovi(s, postavke, token));
     }
 
     /// <summary>Prvi server iz postavki koji odgovori; null kad ne odgovori nijedan.</summary>
