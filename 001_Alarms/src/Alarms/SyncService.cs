@@ -91,13 +91,16 @@ internal sealed class SyncService
 
     private void Petlja(CancellationToken token)
     {
+        // Razmak se mjeri od početka zadnjeg punog prolaza, pa ga kratki prolazi ne odgađaju.
+        var sljedeciPun = DateTime.MinValue;
         while (!token.IsCancellationRequested)
         {
-            bool pun = Interlocked.Exchange(ref _pun, 0) == 1;
+            bool pun = Interlocked.Exchange(ref _pun, 0) == 1 || DateTime.Now >= sljedeciPun;
+            if (pun) sljedeciPun = DateTime.Now + Razmak;
             try { Prolaz(token, pun); }
             catch (Exception e) { Log.LogThrottled("Player CMS", "Player CMS: prolaz nije uspio", e); }
-            if (WaitHandle.WaitAny(new[] { _probudi, token.WaitHandle }, Razmak) == WaitHandle.WaitTimeout)
-                Interlocked.Exchange(ref _pun, 1);
+            var cekaj = sljedeciPun - DateTime.Now;
+            if (cekaj > TimeSpan.Zero) WaitHandle.WaitAny(new[] { _probudi, token.WaitHandle }, cekaj);
         }
     }
 
