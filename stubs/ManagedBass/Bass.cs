@@ -207,14 +207,17 @@ public static class Bass
     /// <summary>Frees the current device and every channel on it.</summary>
     public static bool Free()
     {
-        List<Kanal> oslobodjeni;
+        List<Kanal> oslobodjeni = new();
         lock (_brava)
         {
             if (_tekuci < 0) return Greska(Errors.Init);
             int uredjaj = _tekuci;
-            oslobodjeni = _kanali.Where(k => k.Value.Uredjaj == uredjaj).Select(k => k.Value).ToList();
-            foreach (int handle in _kanali.Where(k => k.Value.Uredjaj == uredjaj).Select(k => k.Key).ToList())
+            foreach ((int handle, Kanal kanal) in _kanali.Where(k => k.Value.Uredjaj == uredjaj).ToList())
+            {
                 _kanali.Remove(handle);
+                oslobodjeni.Add(kanal);
+            }
+
             _uredjaji[uredjaj].Inicijalizovan = false;
             _tekuci = -1;
         }
