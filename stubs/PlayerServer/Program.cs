@@ -37,6 +37,7 @@ namespace PlayerServer
             var adresa = $"net.tcp://127.0.0.1:{port}{Putanja}";
             var host = new ServiceHost(typeof(PlayerServis));
             host.AddServiceEndpoint(typeof(IPlayer), b, adresa);
+            host.Description.Behaviors.Add(new Greske());
             host.Open();
             Console.WriteLine($"Player CMS zamjena sluša na {adresa}, podaci: {Podaci.Folder}");
 
