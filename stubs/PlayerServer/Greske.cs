@@ -16,7 +16,7 @@ namespace PlayerServer
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
             Console.WriteLine("Greška: " + error.GetType().Name + ": " + error.Message);
-            var razlog = new FaultReason(error.GetType().FullName + ": " + error.Message);
+            var razlog = new FaultReason(error is FaultException ? error.Message : error.GetType().FullName + ": " + error.Message);
             var mf = MessageFault.CreateFault(new FaultCode("Receiver", "http://www.w3.org/2003/05/soap-envelope"), razlog);
             fault = Message.CreateMessage(version, mf, "http://www.w3.org/2005/08/addressing/soap/fault");
             var id = OperationContext.Current?.IncomingMessageHeaders?.MessageId;

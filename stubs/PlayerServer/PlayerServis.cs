@@ -20,8 +20,24 @@ namespace PlayerServer
         /// <summary>Plejer ove sesije, iz GetLicense; 0 dok se nije javio.</summary>
         int _plejerId;
 
-        /// <summary>Fajlovi koje plejer ima (id, md5), iz NewSynchronize.</summary>
-        readonly Dictionary<int, string> _postoje = new Dictionary<int, string>();
+        /// <summary>
+        /// Fajlovi koje svaki plejer ima (id, md5): iz njegovog zadnjeg NewSynchronize, uz
+        /// preuzete i obrisane poslije njega; važi i za sljedeće sesije tog plejera.
+        /// </summary>
+        static readonly Dictionary<int, Dictionary<int, string>> _imaju = new Dictionary<int, Dictionary<int, string>>();
+
+        Dictionary<int, string> Postoje
+        {
+            get
+            {
+                lock (_imaju)
+                {
+                    if (!_imaju.TryGetValue(_plejerId, out var d)) _imaju[_plejerId] = d = new Dictionary<int, string>();
+                    return d;
+                }
+            }
+        }
+
         /// <summary>Fajlovi preuzeti ili neuspjeli u ovoj sesiji: ne nude se ponovo.</summary>
         readonly HashSet<int> _zavrseni = new HashSet<int>();
 
@@ -178,12 +194,13 @@ namespace PlayerServer
         public bool NewSynchronize(out NewPlaylistDC playlistType1, out NewPlaylistDC playlistType2, out List<int> deleteFiles, List<NewTrackFileDC> existingFiles)
         {
             var p = TraziPlejera();
-            _postoje.Clear();
-            foreach (var f in existingFiles ?? new List<NewTrackFileDC>()) _postoje[f.m_id] = f.m_md5;
+            var postoje = new Dictionary<int, string>();
+            foreach (var f in existingFiles ?? new List<NewTrackFileDC>()) postoje[f.m_id] = f.m_md5;
+            lock (_imaju) _imaju[_plejerId] = postoje;
 
             var baza = Podaci.Baza;
             var moji = new HashSet<int>(p.Lista?.SviFajlovi ?? Enumerable.Empty<int>());
-            deleteFiles = _postoje.Where(f => !moji.Contains(f.Key) || !baza.Fajlovi.TryGetValue(f.Key, out var fajl) || Opis(fajl).m_md5 != f.Value)
+            deleteFiles = postoje.Where(f => !moji.Contains(f.Key) || !baza.Fajlovi.TryGetValue(f.Key, out var fajl) || Opis(fajl).m_md5 != f.Value)
                 .Select(f => f.Key).ToList();
 
             (playlistType1, playlistType2) = Raspored.Slozi(p.Lista, baza, DateTime.Now);
@@ -206,7 +223,7 @@ namespace PlayerServer
 
         public void DeleteFilesSuccess(List<int> deleteFiles)
         {
-            foreach (var id in deleteFiles ?? new List<int>()) _postoje.Remove(id);
+            lock (_imaju) foreach (var id in deleteFiles ?? new List<int>()) Postoje.Remove(id);
             Podaci.Zapisi("brisanja", DateTime.Now, _plejerId, string.Join(",", deleteFiles ?? new List<int>()));
         }
 
@@ -241,7 +258,9 @@ namespace PlayerServer
             {
                 if (!baza.Fajlovi.TryGetValue(id, out var f) || _zavrseni.Contains(id)) continue;
                 var opis = Opis(f);
-                if (_postoje.TryGetValue(id, out var md5) && md5 == opis.m_md5) continue;
+                string md5;
+                lock (_imaju) Postoje.TryGetValue(id, out md5);
+                if (md5 == opis.m_md5) continue;
                 Postavi(f, false);
                 trackFile = opis;
                 return true;
@@ -309,7 +328,7 @@ namespace PlayerServer
             if (_tekuci == null) return;
             Podaci.Zapisi("preuzimanja", DateTime.Now, _plejerId, _tekuci.Id, _tekuciKanalski ? "kanal" : "plejer", ok ? "ok" : "greska", greska);
             _zavrseni.Add(_tekuci.Id);
-            if (ok) _postoje[_tekuci.Id] = Opis(_tekuci).m_md5;
+            if (ok) lock (_imaju) Postoje[_tekuci.Id] = Opis(_tekuci).m_md5;
             _tekuci = null;
             _sadrzaj = null;
         }
