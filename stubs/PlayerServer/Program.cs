@@ -1,5 +1,9 @@
 // Stands in for the Player CMS server: start, host and stop.
-// Pokretanje: mono PlayerServer.exe <folder s podacima> <port>
+// Start: mono bin/Debug/net48/PlayerServer.exe <data folder> <port>   (e.g. sample 18653)
+// Listens on net.tcp://127.0.0.1:<port>/Aria/Player: NetTcpBinding(SecurityMode.None), duplex,
+// one service instance per session. Data: <data folder>/podaci.xml (format in the comment at its
+// top) and the audio files it names; what the players send is appended to tab-separated lines in
+// <data folder>/primljeno/*.txt. Stops on Ctrl+C or SIGTERM.
 using System;
 using System.ServiceModel;
 using System.Threading;
