@@ -1,5 +1,6 @@
 // Stands in for the Player CMS server: turns an exception of an operation into a SOAP fault the
-// player's WCF client reads (Mono's own fault reply is not matched to the request by the client).
+// player's WCF client reads as the answer to its request (Mono's own reply to a thrown exception
+// leaves the .NET client with no answer and a closed session).
 using System;
 using System.Collections.ObjectModel;
 using System.ServiceModel;
