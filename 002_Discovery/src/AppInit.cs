@@ -1,6 +1,6 @@
 /*
- * Applies visual styles, default text rendering and per-monitor DPI awareness; must run before the
- * first window.
+ * Applies visual styles and default text rendering; must run before the first window. Per-monitor
+ * DPI awareness comes from App.config.
  */
 using System.Windows.Forms;
 
@@ -12,6 +12,5 @@ internal static class AppInit
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

@@ -17,7 +17,7 @@ namespace Discovery;
 internal static class NetworkScanner
 {
     /// <summary>
-    /// Rok caps a TCP connect; doubled, it bounds a whole request.
+    /// Rok, doubled, bounds a whole request.
     /// </summary>
     private static readonly TimeSpan Rok = TimeSpan.FromMilliseconds(900);
 
@@ -44,7 +44,7 @@ internal static class NetworkScanner
                 vlastite.Add(ip);
 
                 uint meni = UintIzAdrese(addr.Address);
-                int prefiks = Math.Clamp(addr.PrefixLength, 24, 30);
+                int prefiks = Math.Min(Math.Max(addr.IPv4Mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1')), 24), 30);
                 uint maska = prefiks == 0 ? 0u : (uint)(-1 << (32 - prefiks));
                 uint mreža = meni & maska;
                 uint svibanj = mreža | ~maska;
@@ -70,11 +70,7 @@ internal static class NetworkScanner
         int Total = kandidati.Count * vrata.Count;
         int gotovo = 0;
 
-        using var Client = new HttpClient(new SocketsHttpHandler
-        {
-            ConnectTimeout = Rok,
-            PooledConnectionLifetime = TimeSpan.FromSeconds(1)
-        })
+        using var Client = new HttpClient(new HttpClientHandler())
         { Timeout = Rok + Rok };
 
         // The loop waits here for a free slot before starting each probe, and every probe gives
@@ -129,7 +125,7 @@ internal static class NetworkScanner
             // Any non-success status means this is not a receiver.
             if (!odgovor.IsSuccessStatusCode) return null;
 
-            String tekst = await odgovor.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
+            String tekst = await odgovor.Content.ReadAsStringAsync().ConfigureAwait(false);
             // Replies longer than 200,000 characters are dropped before parsing.
             if (tekst.Length > 200_000) return null;
 

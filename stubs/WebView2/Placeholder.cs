@@ -1,1 +1,0 @@
-// Placeholder: the WebView2 stand-in lands here.
