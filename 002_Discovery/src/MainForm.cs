@@ -239,9 +239,10 @@ internal sealed class MainForm : Form
             raspored();
         };
         // The label sizes itself to its text, so each new status message can change its width and
-        // has to move the list's edge.
+        // has to move the list's edge; posted, because Mono puts the label back at its old position
+        // after this event.
         _lblSken.SizeChanged += delegate{
-            raspored();
+            OnIspisi(raspored);
         };
         // Runs once now, because the strip has not been resized yet.
         raspored();

@@ -21,8 +21,8 @@ internal static class StartupRegistry
 
         string put = "\"" + Application.ExecutablePath + "\"";
         if (!string.IsNullOrWhiteSpace(folder) &&
-            !string.Equals(Path.GetFullPath(folder).TrimEnd('\\'),
-                           AppContext.BaseDirectory.TrimEnd('\\'),
+            !string.Equals(Path.GetFullPath(folder).TrimEnd('\\', '/'),
+                           AppContext.BaseDirectory.TrimEnd('\\', '/'),
                            StringComparison.OrdinalIgnoreCase))
             put += " --folder=\"" + folder.TrimEnd('\\') + "\"";
 
