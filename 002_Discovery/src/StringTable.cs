@@ -33,11 +33,12 @@ internal static class StringTable
     // Svaki dio adrese s tri cifre, pa redoslijed teksta prati redoslijed adresa.
     public static string GetString36() => "D3";
     public static string GetString37() => ".";
-    public static string GetString38() => "Pronađeno: ";
-    public static string GetString39() => "Nije pronađen nijedan plejer";
-    public static string GetString40() => "Pronađeno: ";
+    // Skeniranje broji samo plejere koji su tek dodani u listu.
+    public static string GetString38() => "Novih plejera: ";
+    public static string GetString39() => "Nema novih plejera";
+    public static string GetString40() => "Novih plejera: ";
     public static string GetString41() => "Pretraga: ";
-    public static string GetString42() => " %   ·   pronađeno: ";
+    public static string GetString42() => " %   ·   novih: ";
     public static string GetString43() => "Greška pri pretrazi: ";
     public static string GetString44() => "Pokretanje preglednika …";
     public static string GetString45() => "WebView2";
