@@ -1,164 +1,196 @@
+using Alarms;
+
 namespace ha;
 
 public static partial class Messages
 {
-    public static string aC() => ""; // used in: ChannelManager.cs, FileIndexer.cs, PlaybackScheduler.cs, v1v.cs
-    public static string aR() => ""; // used in: ChannelManager.cs, Poruke.cs
-    public static string aS() => ""; // used in: ChannelManager.cs, PlaybackScheduler.cs, v1v.cs
-    public static string aT() => ""; // used in: v1v.cs
-    public static string aX() => ""; // used in: A.cs
-    public static string bA() => ""; // used in: A.cs
-    public static string ba() => ""; // used in: A.cs
-    public static string Bb() => ""; // used in: A.cs, PlaybackScheduler.cs
-    public static string bB() => ""; // used in: A.cs
-    public static string bb() => ""; // used in: A.cs, v1v.cs
-    public static string bC() => ""; // used in: A.cs
-    public static string bc() => ""; // used in: A.cs
-    public static string bD() => ""; // used in: A.cs
-    public static string bd() => ""; // used in: A.cs, WebControlServer.cs
-    public static string bE() => ""; // used in: A.cs
-    public static string be() => ""; // used in: A.cs
-    public static string bF() => ""; // used in: A.cs
-    public static string bf() => ""; // used in: A.cs
-    public static string bG() => ""; // used in: A.cs
-    public static string bg() => ""; // used in: A.cs
-    public static string bH() => ""; // used in: A.cs
-    public static string bh() => ""; // used in: A.cs, ChannelManager.cs, PlatformAbstractionv9.cs, v1v.cs
-    public static string bI() => ""; // used in: A.cs
-    public static string bi() => ""; // used in: A.cs
-    public static string bJ() => ""; // used in: A.cs
-    public static string bk() => ""; // used in: HubClient.cs, PlayoutChannel.cs, SyncState.cs
-    public static string bN() => ""; // used in: PlaybackScheduler.cs, WebControlServer.cs, v1v.cs
-    public static string bQ() => ""; // used in: PlaybackScheduler.cs, v1v.cs
-    public static string bq() => ""; // used in: ArchiveCatalog.cs, CmndTalker.cs, HubClient.cs, PlatformAbstractionv9.cs, PlaybackScheduler.cs, v1v.cs
-    public static string Bt() => ""; // used in: A.cs
-    public static string BU() => ""; // used in: A.cs
-    public static string Bu() => ""; // used in: A.cs
-    public static string BV() => ""; // used in: A.cs
-    public static string Bv() => ""; // used in: A.cs, PlaybackScheduler.cs
-    public static string BW() => ""; // used in: A.cs
-    public static string Bw() => ""; // used in: A.cs
-    public static string BX() => ""; // used in: A.cs
-    public static string Bx() => ""; // used in: A.cs
-    public static string BY() => ""; // used in: A.cs
-    public static string By() => ""; // used in: A.cs
-    public static string BZ() => ""; // used in: A.cs
-    public static string Bz() => ""; // used in: A.cs
-    public static string bz() => ""; // used in: Poruke.cs
-    public static string CA() => ""; // used in: Poruke.cs
-    public static string Ca() => ""; // used in: Poruke.cs
-    public static string CB() => ""; // used in: Poruke.cs, WebControlServer.cs, v1v.cs
-    public static string Cb() => ""; // used in: Poruke.cs
-    public static string CC() => ""; // used in: Poruke.cs
-    public static string Cc() => ""; // used in: Poruke.cs
-    public static string CD() => ""; // used in: Poruke.cs
-    public static string Cd() => ""; // used in: Poruke.cs
-    public static string CE() => ""; // used in: Poruke.cs
-    public static string Ce() => ""; // used in: Poruke.cs
-    public static string CF() => ""; // used in: Poruke.cs, WebControlServer.cs
-    public static string Cf() => ""; // used in: Poruke.cs
-    public static string CG() => ""; // used in: Poruke.cs
-    public static string Cg() => ""; // used in: Poruke.cs
-    public static string CH() => ""; // used in: Poruke.cs
-    public static string Ch() => ""; // used in: Poruke.cs
-    public static string CI() => ""; // used in: ChannelManager.cs, Poruke.cs, WebControlServer.cs
-    public static string Ci() => ""; // used in: Poruke.cs, WebControlServer.cs, v1v.cs, DeviceHostBase.cs
-    public static string CJ() => ""; // used in: Poruke.cs
-    public static string Cj() => ""; // used in: ChannelManager.cs, Poruke.cs, WebControlServer.cs, DeviceHostBase.cs
-    public static string CK() => ""; // used in: Poruke.cs
-    public static string Ck() => ""; // used in: Poruke.cs
-    public static string CL() => ""; // used in: Poruke.cs
-    public static string Cl() => ""; // used in: Poruke.cs
-    public static string CM() => ""; // used in: Poruke.cs
-    public static string Cm() => ""; // used in: Poruke.cs
-    public static string CN() => ""; // used in: ChannelManager.cs, Poruke.cs, WebControlServer.cs
-    public static string Cn() => ""; // used in: Poruke.cs
-    public static string CO() => ""; // used in: Poruke.cs
-    public static string Co() => ""; // used in: Poruke.cs
-    public static string CP() => ""; // used in: Poruke.cs
-    public static string Cp() => ""; // used in: Poruke.cs
-    public static string CQ() => ""; // used in: ChannelManager.cs, Poruke.cs
-    public static string Cq() => ""; // used in: Poruke.cs
-    public static string CR() => ""; // used in: Poruke.cs, WebControlServer.cs, v1v.cs
-    public static string CW() => ""; // used in: ChannelManager.cs, WebControlServer.cs, v1v.cs
-    public static string da() => ""; // used in: ClockSync.cs
-    public static string dB() => ""; // used in: ClockSync.cs
-    public static string db() => ""; // used in: ValidityWindow.cs
-    public static string dE() => ""; // used in: CmndTalker.cs
-    public static string de() => ""; // used in: CmndTalker.cs
-    public static string dF() => ""; // used in: CmndTalker.cs
-    public static string df() => ""; // used in: CmndTalker.cs
-    public static string dG() => ""; // used in: CmndTalker.cs
-    public static string dg() => ""; // used in: CmndTalker.cs
-    public static string dH() => ""; // used in: v1v.cs
-    public static string dh() => ""; // used in: v1v.cs, DeviceHostBase.cs
-    public static string dI() => ""; // used in: v1v.cs
-    public static string di() => ""; // used in: v1v.cs
-    public static string DJ() => ""; // used in: ChannelManager.cs, v1v.cs
-    public static string dJ() => ""; // used in: v1v.cs
-    public static string dj() => ""; // used in: v1v.cs
-    public static string dK() => ""; // used in: v1v.cs
-    public static string dk() => ""; // used in: v1v.cs
-    public static string dL() => ""; // used in: v1v.cs
-    public static string dl() => ""; // used in: v1v.cs
-    public static string dM() => ""; // used in: v1v.cs
-    public static string dm() => ""; // used in: v1v.cs
-    public static string dN() => ""; // used in: WebControlServer.cs, v1v.cs
-    public static string dn() => ""; // used in: v1v.cs
-    public static string dO() => ""; // used in: v1v.cs
-    public static string @do() => ""; // used in: v1v.cs
-    public static string DP() => ""; // used in: ArchiveCatalog.cs, v1v.cs
-    public static string dP() => ""; // used in: v1v.cs
-    public static string dp() => ""; // used in: v1v.cs
-    public static string dQ() => ""; // used in: v1v.cs
-    public static string dq() => ""; // used in: v1v.cs
-    public static string dR() => ""; // used in: v1v.cs
-    public static string dr() => ""; // used in: v1v.cs
-    public static string dS() => ""; // used in: v1v.cs
-    public static string ds() => ""; // used in: v1v.cs
-    public static string dT() => ""; // used in: v1v.cs
-    public static string dt() => ""; // used in: FileIndexer.cs
-    public static string dU() => ""; // used in: FileIndexer.cs
-    public static string du() => ""; // used in: FileIndexer.cs
-    public static string dV() => ""; // used in: FileIndexer.cs
-    public static string dv() => ""; // used in: FileIndexer.cs
-    public static string dW() => ""; // used in: FileIndexer.cs
-    public static string dw() => ""; // used in: FileIndexer.cs
-    public static string dX() => ""; // used in: FileIndexer.cs
-    public static string dx() => ""; // used in: FileIndexer.cs
-    public static string dY() => ""; // used in: FileIndexer.cs, PlayoutChannel.cs
-    public static string dy() => ""; // used in: FileIndexer.cs
-    public static string dZ() => ""; // used in: FileIndexer.cs
-    public static string Fj() => ""; // used in: DeviceLicense.cs
-    public static string Fp() => ""; // used in: DeviceLicense.cs
-    public static string gA() => ""; // used in: DeviceHostBase.cs
-    public static string ga() => ""; // used in: DeviceHostBase.cs
-    public static string gB() => ""; // used in: DeviceHostBase.cs
-    public static string gb() => ""; // used in: DeviceHostBase.cs
-    public static string gC() => ""; // used in: DeviceHostBase.cs
-    public static string gc() => ""; // used in: DeviceHostBase.cs
-    public static string gD() => ""; // used in: DeviceHostBase.cs
-    public static string gd() => ""; // used in: DeviceHostBase.cs
-    public static string gE() => ""; // used in: DeviceHostBase.cs
-    public static string ge() => ""; // used in: DeviceHostBase.cs
-    public static string gF() => ""; // used in: DeviceHostBase.cs
-    public static string gf() => ""; // used in: DeviceHostBase.cs
-    public static string gG() => ""; // used in: DeviceHostBase.cs
-    public static string gg() => ""; // used in: DeviceHostBase.cs
-    public static string gH() => ""; // used in: DeviceHostBase.cs
-    public static string Gl() => ""; // used in: A.cs
-    public static string Gw() => ""; // used in: Poruke.cs
-    public static string GY() => ""; // used in: DeviceHostBase.cs
-    public static string Gy() => ""; // used in: DeviceHostBase.cs
-    public static string GZ() => ""; // used in: DeviceHostBase.cs
-    public static string Gz() => ""; // used in: DeviceHostBase.cs
-    public static string Hw() => ""; // used in: DeviceLicense.cs
-    public static string L() => ""; // used in: A.cs, ActionLog.cs, AuditLog.cs, ChannelManager.cs, CmndTalker.cs, DeviceLicense.cs, FileIndexer.cs, HubClient.cs, Log.cs, PlaybackScheduler.cs, PlayoutChannel.cs, Poruke.cs, StatusReport.cs, WebControlServer.cs, v1v.cs, DeviceHostBase.cs
-    public static string l() => ""; // used in: A.cs, ActionLog.cs, ArchiveCatalog.cs, AuditLog.cs, ChannelManager.cs, CmndTalker.cs, Poruke.cs, v1v.cs
-    public static string M() => ""; // used in: ActionLog.cs, AuditLog.cs, ChannelManager.cs, Log.cs, StatusReport.cs, v1v.cs
-    public static string n() => ""; // used in: A.cs, AuditLog.cs, ChannelManager.cs, PlaybackScheduler.cs, PlayoutChannel.cs, Poruke.cs, WebControlServer.cs, v1v.cs
-    public static string o() => ""; // used in: AuditLog.cs, StatusReport.cs, v1v.cs
-    public static string p() => ""; // used in: AuditLog.cs, HubClient.cs, Log.cs, MediaPlayer.cs, PlayoutChannel.cs, Poruke.cs, WebControlServer.cs, v1v.cs
-    public static string Q() => ""; // used in: AuditLog.cs, ChannelManager.cs, DeviceLicense.cs, HubClient.cs, Log.cs, PlaybackScheduler.cs, PlayoutChannel.cs, Poruke.cs, StatusReport.cs
-    public static string q() => ""; // used in: A.cs, AuditLog.cs, PlayoutChannel.cs, Poruke.cs, WebControlServer.cs, AkcijaDC.cs, DeviceHostBase.cs
+    // zajednicki dijelovi teksta i separatori (parseri dijele na '|', ';', ',', '\n', ':')
+    public static string L() => string.Empty;
+    public static string l() => "|";
+    public static string M() => "\n";
+    public static string n() => " ";
+    public static string o() => " (";
+    public static string p() => ": ";
+    public static string Q() => ")";
+    public static string q() => "0";
+    public static string CF() => "1";
+    public static string aC() => ", ";
+    public static string aR() => " (izvor: ";
+    public static string bh() => ";";
+    public static string DP() => ",";
+    public static string bq() => ":";
+    public static string bQ() => "00";
+    public static string bN() => "-";
+    public static string dN() => " -> ";
+    public static string dY() => " od ";
+    public static string bb() => ".tmp";
+    public static string bd() => "*";
+    public static string CW() => "nema";
+    public static string bk() => "ceka";
+
+    // izvor komande
+    public static string aS() => AuditLog.Uredjaj;
+    public static string Gw() => AuditLog.Uredjaj;
+    public static string CQ() => AuditLog.Cc;
+
+    // NameCache
+    public static string Bt() => "plejer.json";
+    public static string BU() => "Uredjaj je vec evidentiran za plejer ";
+    public static string Bu() => ".";
+    public static string Bb() => "bez naziva";
+    public static string BV() => "Evidentiran plejer ";
+    public static string Bv() => ".";
+    public static string BW() => "Greska pri evidentiranju plejera";
+
+    // Cipher, EncryptedFileStream (lozinka = Cipher.CryptPassword)
+    public static string Bw() => "CRYPT_PASSWORD_PLACEHOLDER";
+    public static string BX() => "Neispravna duzina sifrovanog fajla: ";
+    public static string Bx() => " B";
+    public static string BY() => "Neispravan padding sifrovanog fajla";
+
+    // FileCache: indeks "id|naziv|md5|velicina[|K]", privremeni fajlovi *.tmp
+    public static string By() => "*.tmp";
+    public static string BZ() => "Greska pri snimanju indeksa fajlova";
+    public static string Bz() => "K";
+    public static string Gl() => "|K";
+    public static string bA() => "Greska pri citanju indeksa fajlova";
+    public static string ba() => "Indeks fajlova ucitan: ";
+    public static string bB() => " fajlova";
+    public static string bC() => ".mp3";
+    public static string bc() => "Greska pri upisu fajla ";
+    public static string bD() => ".tmp";
+    public static string bE() => "B";
+    public static string be() => "KB";
+    public static string bF() => "MB";
+    public static string bf() => "GB";
+    public static string bG() => "TB";
+    public static string aX() => "0.0";
+
+    // PlaylistStore: zaglavlje "LISTA;ticks;fade", stavke "ticks|fileId|jacina"
+    public static string bg() => ".txt";
+    public static string bH() => "LISTA;";
+    public static string bI() => "Greska u plejlisti ";
+    public static string bi() => " pri snimanju";
+    public static string bJ() => " pri citanju";
+
+    // ParentalLock: kljucevi u KeyValueStore su "stanje.<KOMANDA>[.sufiks]"
+    public static string bz() => "stanje.";
+    public static string CA() => ".vrijeme";
+    public static string Ca() => ".izvor";
+    public static string Ce() => ".zakljucan";
+    public static string Ch() => ".promijenjeno";
+    public static string Cb() => "PIN:";
+    public static string CB() => ParentalLock.Sviranje;
+    public static string CC() => ParentalLock.PinZaustavljanja;
+    public static string CI() => ParentalLock.Kanal;
+    public static string Ci() => ParentalLock.SoundKey;
+    public static string Cj() => ParentalLock.StreamHost;
+    public static string CN() => ParentalLock.Mod;
+    public static string CR() => ParentalLock.Jacina;
+    public static string Cc() => "PIN je privremeno blokiran, pokusajte za 2 minute.";
+    public static string CD() => "PIN za zaustavljanje nije postavljen.";
+    public static string Cd() => "PIN";
+    public static string CE() => "Pogresan PIN";
+    public static string Cf() => "Komanda ";
+    public static string CG() => " sa izvora ";
+    public static string Cg() => " je zakljucana";
+    public static string CH() => "zakljucano";
+    public static string CJ() => "podrazumijevana";
+    public static string CK() => "podrazumijevani";
+    public static string Ck() => "postavljen";
+    public static string CL() => "uklonjen";
+    public static string Cl() => " = ";
+    public static string CM() => "****";
+    public static string Cm() => "Greska u obradi promjene postavke";
+    public static string CO() => "otkljucana";
+    public static string Cn() => "zakljucana";
+    public static string Co() => "_ZAKLJUCAVANJE";
+    public static string CP() => "otkljucano";
+    public static string Cp() => "zakljucano";
+    public static string Cq() => "sinhronizacija";
+
+    // ClockSync, ValidityWindow (kljucevi u KeyValueStore)
+    public static string da() => "sat.odstupanje";
+    public static string dB() => "sat.izmjereno";
+    public static string db() => "licenca.vaziDo";
+
+    // TrackNameCache, PlayerClient: adresa net.tcp://<host>:<port>/Player
+    public static string dE() => "nazivi.txt";
+    public static string de() => "Greska pri citanju naziva pjesama: ";
+    public static string dF() => "Greska pri upisu naziva pjesama: ";
+    public static string df() => "PlayerTcp";
+    public static string dG() => "net.tcp://";
+    public static string dg() => "/Player";
+
+    // Application
+    public static string aT() => "Greska pri pokretanju zvuka: ";
+    public static string dH() => "Greska pri ucitavanju licence i postavki";
+    public static string dh() => "fajlovi.txt";
+    public static string dI() => "Pokrenut ";
+    public static string di() => ", folder: ";
+    public static string dJ() => ", podaci: ";
+    public static string dj() => "START";
+    public static string dk() => "STOP";
+    public static string dK() => "zaustavljen";
+    public static string DJ() => "radi";
+    public static string dL() => "Plejer zaustavljen.";
+
+    // KeyValueStore
+    public static string dl() => "postavke.json";
+    public static string dM() => "Greska pri citanju postavki";
+    public static string dm() => "Greska pri snimanju postavki";
+
+    // Scheduler
+    public static string dn() => "seme";
+    public static string dO() => "Seme: ";
+    public static string @do() => "bez perioda";
+    public static string dP() => "pon";
+    public static string dp() => "uto";
+    public static string dQ() => "sri";
+    public static string dq() => "cet";
+    public static string dR() => "pet";
+    public static string dr() => "sub";
+    public static string dS() => "ned";
+    public static string ds() => " ... (ukupno ";
+    public static string dT() => " perioda)";
+
+    // FileIndexer: konfig/indeks.dat (ili indeks.dat.bak), XML sifrovan Cipher-om,
+    // elementi <fajl id="1" url="%MEDIJFOLDER%/a.mp3" md5="..."/>
+    public static string dt() => "indeks.dat";
+    public static string dU() => ".bak";
+    public static string du() => "Nema indeksa medija za uvoz.";
+    public static string dV() => "fajl";
+    public static string dv() => "id";
+    public static string dW() => "url";
+    public static string dw() => "%MEDIJFOLDER%";
+    public static string dX() => "md5";
+    public static string dx() => "Uvezen indeks ";
+    public static string dy() => " fajlova.";
+    public static string dZ() => "Greska pri uvozu indeksa ";
+
+    // DeviceLicense
+    public static string Fj() => "uredjaj.txt";
+    public static string Fp() => ".";
+    public static string Hw() => "Greska pri ponovnom ucitavanju kanala";
+
+    // DeviceHostBase: <base>/A6Dynamicradio.xml, <base>/konfig, <base>/podaci
+    public static string GY() => "konfig";
+    public static string Gy() => "podaci";
+    public static string GZ() => "A6Dynamicradio.xml";
+    public static string Gz() => "A6DynamicRadio.xml";
+    public static string gA() => "a6dynamicradio.xml";
+    public static string gE() => "plejer";
+    public static string gf() => "serveri";
+    public static string gG() => "maxgb";
+    public static string gH() => "port";
+    public static string ga() => "Postavke: plejer ";
+    public static string gB() => ", serveri: ";
+    public static string gb() => ", maks. ";
+    public static string gC() => " GB";
+    public static string gc() => ", kartica \"";
+    public static string gD() => "\"";
+    public static string gd() => ", stream host: ";
+    public static string ge() => "Broj plejera u postavkama vracen na 0.";
+    public static string gF() => "Greska pri izmjeni broja plejera u postavkama";
+    public static string gg() => "Mreza nije dostupna.";
 }
