@@ -35,11 +35,11 @@ public static partial class Messages
 
     // NameCache
     public static string Bt() => "plejer.json";
-    public static string BU() => "Uredjaj je vec evidentiran za plejer ";
-    public static string Bu() => ".";
+    public static string BU() => "Uredjaj je vec evidentiran za plejer '";
+    public static string Bu() => "'.";
     public static string Bb() => "bez naziva";
-    public static string BV() => "Evidentiran plejer ";
-    public static string Bv() => ".";
+    public static string BV() => "Evidentiran plejer '";
+    public static string Bv() => "'.";
     public static string BW() => "Greska pri evidentiranju plejera";
 
     // Cipher, EncryptedFileStream (lozinka = Cipher.CryptPassword)
