@@ -1,106 +1,130 @@
+using Alarms;
+
 namespace ha;
 
 public static partial class Messages
 {
-    public static string az() => ""; // used in: HubClient.cs, WebControlServer.cs
-    public static string BS() => ""; // used in: WebControlServer.cs
-    public static string bW() => ""; // used in: PlaybackScheduler.cs, WebControlServer.cs
-    public static string bZ() => ""; // used in: ChannelManager.cs, PlaybackScheduler.cs, StatusReport.cs, WebControlServer.cs
-    public static string cI() => ""; // used in: ActionLog.cs, ChannelManager.cs, PlayoutChannel.cs, WebControlServer.cs
-    public static string cN() => ""; // used in: ChannelManager.cs, WebControlServer.cs
-    public static string cO() => ""; // used in: ChannelManager.cs, WebControlServer.cs
-    public static string co() => ""; // used in: ChannelManager.cs, WebControlServer.cs
-    public static string cs() => ""; // used in: ChannelManager.cs, WebControlServer.cs
-    public static string Dx() => ""; // used in: StatusReport.cs, WebControlServer.cs
-    public static string en() => ""; // used in: PlayoutChannel.cs, WebControlServer.cs
-    public static string ep() => ""; // used in: PlayoutChannel.cs, WebControlServer.cs
-    public static string eR() => ""; // used in: PlayoutChannel.cs, WebControlServer.cs
-    public static string fA() => ""; // used in: WebControlServer.cs
-    public static string fa() => ""; // used in: WebControlServer.cs
-    public static string fB() => ""; // used in: WebControlServer.cs
-    public static string fb() => ""; // used in: WebControlServer.cs
-    public static string fC() => ""; // used in: WebControlServer.cs
-    public static string fc() => ""; // used in: WebControlServer.cs
-    public static string fD() => ""; // used in: WebControlServer.cs
-    public static string fd() => ""; // used in: WebControlServer.cs
-    public static string fE() => ""; // used in: WebControlServer.cs
-    public static string fe() => ""; // used in: WebControlServer.cs
-    public static string fF() => ""; // used in: WebControlServer.cs
-    public static string ff() => ""; // used in: WebControlServer.cs
-    public static string fG() => ""; // used in: WebControlServer.cs
-    public static string fg() => ""; // used in: WebControlServer.cs
-    public static string fH() => ""; // used in: WebControlServer.cs
-    public static string fh() => ""; // used in: WebControlServer.cs
-    public static string fI() => ""; // used in: WebControlServer.cs
-    public static string fi() => ""; // used in: WebControlServer.cs
-    public static string fJ() => ""; // used in: WebControlServer.cs
-    public static string fj() => ""; // used in: WebControlServer.cs
-    public static string fK() => ""; // used in: WebControlServer.cs
-    public static string fk() => ""; // used in: WebControlServer.cs
-    public static string fL() => ""; // used in: WebControlServer.cs
-    public static string fl() => ""; // used in: WebControlServer.cs
-    public static string fM() => ""; // used in: WebControlServer.cs
-    public static string fm() => ""; // used in: WebControlServer.cs
-    public static string fN() => ""; // used in: WebControlServer.cs
-    public static string fn() => ""; // used in: WebControlServer.cs
-    public static string fO() => ""; // used in: WebControlServer.cs
-    public static string fo() => ""; // used in: WebControlServer.cs
-    public static string fP() => ""; // used in: WebControlServer.cs
-    public static string fp() => ""; // used in: WebControlServer.cs
-    public static string fQ() => ""; // used in: WebControlServer.cs
-    public static string fq() => ""; // used in: WebControlServer.cs
-    public static string fR() => ""; // used in: WebControlServer.cs
-    public static string fr() => ""; // used in: WebControlServer.cs
-    public static string FS() => ""; // used in: WebControlServer.cs
-    public static string Fs() => ""; // used in: WebControlServer.cs
-    public static string fS() => ""; // used in: WebControlServer.cs
-    public static string fs() => ""; // used in: WebControlServer.cs
-    public static string FT() => ""; // used in: WebControlServer.cs
-    public static string Ft() => ""; // used in: WebControlServer.cs
-    public static string fT() => ""; // used in: WebControlServer.cs
-    public static string ft() => ""; // used in: WebControlServer.cs
-    public static string FU() => ""; // used in: WebControlServer.cs
-    public static string Fu() => ""; // used in: WebControlServer.cs
-    public static string fU() => ""; // used in: WebControlServer.cs
-    public static string fu() => ""; // used in: WebControlServer.cs
-    public static string FV() => ""; // used in: WebControlServer.cs
-    public static string Fv() => ""; // used in: WebControlServer.cs
-    public static string fV() => ""; // used in: WebControlServer.cs
-    public static string fv() => ""; // used in: WebControlServer.cs
-    public static string FW() => ""; // used in: WebControlServer.cs
-    public static string Fw() => ""; // used in: WebControlServer.cs
-    public static string fW() => ""; // used in: WebControlServer.cs
-    public static string fw() => ""; // used in: WebControlServer.cs
-    public static string FX() => ""; // used in: WebControlServer.cs
-    public static string Fx() => ""; // used in: WebControlServer.cs
-    public static string fX() => ""; // used in: WebControlServer.cs
-    public static string fx() => ""; // used in: WebControlServer.cs
-    public static string FY() => ""; // used in: WebControlServer.cs
-    public static string Fy() => ""; // used in: WebControlServer.cs
-    public static string fY() => ""; // used in: WebControlServer.cs
-    public static string fy() => ""; // used in: WebControlServer.cs
-    public static string FZ() => ""; // used in: WebControlServer.cs
-    public static string Fz() => ""; // used in: WebControlServer.cs
-    public static string fZ() => ""; // used in: WebControlServer.cs
-    public static string fz() => ""; // used in: WebControlServer.cs
-    public static string GA() => ""; // used in: WebControlServer.cs
-    public static string Ga() => ""; // used in: WebControlServer.cs
-    public static string GB() => ""; // used in: WebControlServer.cs
-    public static string Gb() => ""; // used in: WebControlServer.cs
-    public static string GC() => ""; // used in: WebControlServer.cs
-    public static string Gc() => ""; // used in: HubClient.cs, WebControlServer.cs
-    public static string GD() => ""; // used in: WebControlServer.cs
-    public static string Gd() => ""; // used in: WebControlServer.cs
-    public static string GE() => ""; // used in: WebControlServer.cs
-    public static string Ge() => ""; // used in: WebControlServer.cs
-    public static string GF() => ""; // used in: WebControlServer.cs
-    public static string Gf() => ""; // used in: WebControlServer.cs
-    public static string GG() => ""; // used in: WebControlServer.cs
-    public static string Gg() => ""; // used in: WebControlServer.cs
-    public static string GH() => ""; // used in: WebControlServer.cs
-    public static string Gh() => ""; // used in: WebControlServer.cs
-    public static string GI() => ""; // used in: WebControlServer.cs
-    public static string Gi() => ""; // used in: WebControlServer.cs
-    public static string GJ() => ""; // used in: WebControlServer.cs
-    public static string HX() => ""; // used in: WebControlServer.cs
+    // Web server: prefiksi (Linux "+", Windows "*", rezerva localhost) i adresa za prikaz.
+    public static string az() => "/";
+    public static string FS() => "http://+:";
+    public static string Fs() => "http://*:";
+    public static string FT() => "http://localhost:";
+    public static string Ft() => "+";
+    public static string FU() => "localhost";
+    public static string BS() => ", ";
+    public static string HX() => "169.254.";
+    public static string Fu() => "Web server na ";
+    public static string FV() => "Web server ne moze slusati na ";
+    public static string Fv() => "Web server";
+    public static string FW() => "Web server nije pokrenut na portu ";
+    public static string Fw() => ", novi pokusaj za 5 s.";
+    public static string FX() => "Web server slusa na ";
+
+    // Pomoc: ugradjeni resurs (src/web/pomoc.txt).
+    public static string Fx() => "pomoc.txt";
+    public static string FY() => "Pomoc nije dostupna.";
+    public static string Fy() => "Citanje pomoci";
+
+    // Stranica: ugradjeni resurs (src/web/index.html), procitan jednom.
+    private static string _stranica;
+    public static string fa()
+    {
+        if (_stranica != null) return _stranica;
+        using var s = typeof(Messages).Assembly.GetManifestResourceStream("index.html");
+        using var r = new StreamReader(s, System.Text.Encoding.UTF8);
+        return _stranica = r.ReadToEnd();
+    }
+
+    // HTTP: metode, putanje, tipovi sadrzaja, zaglavlja.
+    public static string FZ() => "GET";
+    public static string fd() => "POST";
+    public static string Fz() => "/index.html";
+    public static string fB() => "/api/log";
+    public static string fC() => "/pomoc";
+    public static string fc() => "/api/stanje";
+    public static string fE() => "/api/";
+    public static string fe() => "/api/kartica";
+    public static string fF() => "/api/kanal";
+    public static string fG() => "/api/mod";
+    public static string fg() => "/api/zvuk";
+    public static string fH() => "/api/plejer";
+    public static string ff() => "/api/najava";
+    public static string fI() => "/api/najava/otkazi";
+    public static string fJ() => "/api/najava/obrisi";
+    public static string fj() => "/api/sync";
+    public static string fi() => "/api/streamhost";
+    public static string fh() => "/api/jacina";
+    public static string fA() => "text/html; charset=utf-8";
+    public static string fb() => "text/plain; charset=utf-8";
+    public static string fl() => "text/plain; charset=utf-8";
+    public static string fD() => "application/json; charset=utf-8";
+    public static string GG() => "Cache-Control";
+    public static string Gg() => "no-store";
+    public static string Ge() => "{\"ok\":true}";
+
+    // JSON polja koja stranica salje.
+    public static string fK() => "naziv";
+    public static string fL() => "id";
+    public static string fm() => "mod";
+    public static string ep() => "svira";
+    public static string fn() => "akcija";
+    public static string fO() => "start";
+    public static string fo() => "stop";
+    public static string fR() => "puta";
+    public static string fr() => "jacina";
+    public static string en() => "muzika";
+    public static string fS() => "audio";
+    public static string fT() => "proba";
+    public static string ft() => "od";
+    public static string fU() => "do";
+    public static string fu() => "dnevno";
+    public static string GC() => "host";
+    public static string GE() => "jacina";
+    public static string Gc() => "http://";
+    public static string GD() => @"^[A-Za-z0-9]([A-Za-z0-9.-]*[A-Za-z0-9])?(:\d{1,5})?$";
+
+    // Izvor komandi i zapisi u dnevnik akcija.
+    public static string fk() => AuditLog.Web;
+    public static string fp() => "Web komanda: ";
+    public static string fQ() => " plejera.";
+    public static string fv() => "NAJAVA_RASPORED";
+    public static string fy() => "NAJAVA";
+    public static string fz() => "NAJAVA_RASPORED";
+    public static string GA() => "obrisan";
+    public static string fW() => ", puta: ";
+    public static string fw() => ", dnevno";
+    public static string Ga() => "SYNC";
+    public static string GB() => "sinhronizacija odmah";
+    public static string Gb() => "Web: zatrazena sinhronizacija.";
+    public static string GF() => "Web zahtjev nije uspio: ";
+
+    // Odgovori na odbijene komande.
+    public static string fM() => "Kanal nije dostupan.";
+    public static string fN() => "Nepoznat mod (FAJL, STREAM ili HIBRID).";
+    public static string fP() => "Nepoznata akcija (start ili stop).";
+    public static string fq() => "Plejer ne radi, najava nije moguca.";
+    public static string fs() => "Neispravan audio zapis (base64).";
+    public static string fV() => "Zakazivanje najave nije uspjelo.";
+    public static string fY() => "Najava se ne moze pustiti.";
+    public static string fX() => "Broj ponavljanja ogranicen na ";
+    public static string fx() => " po terminu.";
+    public static string fZ() => ".";
+    public static string Gd() => "Neispravan stream host.";
+    public static string Gf() => "Komanda je zakljucana.";
+
+    // Modovi (ChannelManager) i prikaz stanja.
+    public static string cI() => ChannelManager.ModFajl;
+    public static string cN() => ChannelManager.ModStream;
+    public static string cs() => ChannelManager.ModHibrid;
+    public static string cO() => "vlastita lista";
+    public static string co() => "kanal ";
+    public static string eR() => "HH:mm:ss";
+    public static string bW() => "HH:mm";
+    public static string bZ() => "dd.MM.yyyy HH:mm";
+    public static string Dx() => "dd.MM.yyyy HH:mm:ss";
+    public static string Gh() => "dd.MM.yyyy";
+    public static string Gi() => "dd.MM. HH:mm";
+    public static string GH() => "Offline";
+    public static string GI() => "vlastita lista";
+    public static string GJ() => "fajl ";
 }
