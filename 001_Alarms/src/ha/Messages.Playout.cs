@@ -4,9 +4,9 @@ public static partial class Messages
 {
     // PlaybackScheduler: zakazana najava (fajlovi, log, greske zakazivanja, termini)
     public static string aY() => "%";
-    public static string BA() => "Nema audio zapisa";
+    public static string BA() => "Nema audio zapisa.";
     public static string Ba() => "Audio zapis je veci od ";
-    public static string BB() => " MB";
+    public static string BB() => " MB.";
     public static string Bc() => "Audio se ne moze dekodirati (";
     public static string Bd() => ", jacina ";
     public static string BE() => "%, muzika ";
@@ -16,11 +16,11 @@ public static partial class Messages
     public static string bm() => "', ";
     public static string bn() => ", jednokratno";
     public static string bO() => ", dnevno";
-    public static string bo() => "Zakazana najava: ucitavanje nije uspjelo";
-    public static string bP() => "Zakazana najava: snimanje nije uspjelo";
-    public static string bp() => "Zakazana najava: brisanje nije uspjelo";
-    public static string bR() => "Neispravno vrijeme (ocekuje se HH:mm)";
-    public static string br() => "Pocetak i kraj ne smiju biti isti";
+    public static string bo() => "Greska pri ucitavanju zakazane najave";
+    public static string bP() => "Greska pri snimanju zakazane najave";
+    public static string bp() => "Greska pri brisanju zakazane najave";
+    public static string bR() => "Neispravno vrijeme (ocekuje se HH:mm).";
+    public static string br() => "Pocetak i kraj ne smiju biti isti.";
     public static string bS() => "provjera najave";
     public static string bs() => "Zakazana najava '";
     public static string bT() => "Obrisana zakazana najava '";
@@ -39,13 +39,13 @@ public static partial class Messages
     public static string Gu() => "danas";
     public static string GV() => "ceka";
     public static string Gv() => "proslo";
-    public static string GW() => "Zakazana najava: greska u petlji";
+    public static string GW() => "Greska u petlji zakazane najave";
 
     // ActionLog: dnevnik odsviranih stavki
     public static string dC() => "odsvirano.txt";
-    public static string dc() => "Dnevnik odsviranog: upis nije uspio";
-    public static string dD() => "Dnevnik odsviranog: citanje nije uspjelo";
-    public static string dd() => "Dnevnik odsviranog: skracivanje nije uspjelo";
+    public static string dc() => "Greska pri upisu u dnevnik odsviranog";
+    public static string dD() => "Greska pri citanju dnevnika odsviranog";
+    public static string dd() => "Greska pri skracivanju dnevnika odsviranog";
 
     // ArchiveCatalog: oznake lista, kljuc kesa, ciscenje
     public static string DN() => Alarms.ParentalLock.KanalSati;
@@ -127,10 +127,10 @@ public static partial class Messages
 
     // AuditLog: dnevnik akcija
     public static string k() => "akcije.txt";
-    public static string m() => "Dnevnik akcija: upis nije uspio: ";
+    public static string m() => "Greska pri upisu u dnevnik akcija: ";
     public static string N() => "Akcija: ";
     public static string O() => " -> ";
     public static string P() => ", neuspjesno";
-    public static string R() => "Dnevnik akcija: citanje nije uspjelo: ";
-    public static string r() => "Dnevnik akcija: brisanje nije uspjelo: ";
+    public static string R() => "Greska pri citanju dnevnika akcija: ";
+    public static string r() => "Greska pri brisanju iz dnevnika akcija: ";
 }
