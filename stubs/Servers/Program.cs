@@ -1,5 +1,7 @@
 /*
  * Stands in for servers the product talks to that can't be had here, one role per run:
+ *   hub   — the Player CMS server's SignalR hub (see Hub.cs);
+ *   radio — an internet radio with ICY titles for the built-in test channels (see Radio.cs);
  *   receiver — a LAN receiver the window's scan finds: GET /system/status answers JSON with an
  *              object "system" (icecast_name, icecast_manufacturer, icecast_model,
  *              icecast_location, num_presets, from the options) and a "device" member; GET /
@@ -11,11 +13,12 @@ using System.Net;
 
 if (args.Length == 0)
 {
-    Console.Error.WriteLine("Upotreba: Servers <receiver> --urls http://127.0.0.1:<port> [opcije]");
+    Console.Error.WriteLine("Upotreba: Servers <hub|radio|receiver> --urls http://127.0.0.1:<port> [opcije]");
     return 2;
 }
 string uloga = args[0];
 var builder = WebApplication.CreateBuilder(args[1..]);
+if (uloga == "hub") HubServer.AddServices(builder.Services);
 var app = builder.Build();
 IConfiguration opcije = app.Configuration;
 
@@ -23,6 +26,12 @@ switch (uloga)
 {
     case "receiver":
         Prijemnik(app, opcije);
+        break;
+    case "hub":
+        HubServer.Map(app, opcije);
+        break;
+    case "radio":
+        Radio.Map(app, opcije);
         break;
     default:
         Console.Error.WriteLine("Nepoznata uloga: " + uloga);

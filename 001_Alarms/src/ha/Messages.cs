@@ -120,7 +120,7 @@ public static partial class Messages
     public static string dF() => "Greska pri upisu naziva pjesama: ";
     public static string df() => "PlayerTcp";
     public static string dG() => "net.tcp://";
-    public static string dg() => "/Player";
+    public static string dg() => "/Aria/Player";
 
     // Application
     public static string aT() => "Greska pri pokretanju zvuka: ";
