@@ -264,14 +264,14 @@ internal sealed class SyncService
     }
 
     /// <summary>
-    /// Kanali čije liste treba imati, s vremenom od kojeg se traže: izabrani od prije dva sata,
-    /// ostali od početka svog prvog segmenta.
+    /// Kanali čije liste treba imati, s vremenom od kojeg se traže: izabrani od sada, ostali od
+    /// početka svog prvog segmenta.
     /// </summary>
     private static Dictionary<int, DateTime> KanaliZaListe()
     {
         var kanali = new Dictionary<int, DateTime>();
         int izabrani = ArchiveCatalog.ServerskiKanal;
-        if (izabrani > 0) kanali[izabrani] = ClockSync.Sada.AddHours(-2);
+        if (izabrani > 0) kanali[izabrani] = ClockSync.Sada;
         foreach (var d in ArchiveCatalog.GetUpcomingSlots(ArchiveCatalog.UnaprijedSati))
             if (!kanali.TryGetValue(d.Kanal, out var od) || d.Od < od)
                 kanali[d.Kanal] = d.Od;
