@@ -88,11 +88,11 @@ public static partial class Messages
     public static string eN() => "dzinglovi";
     public static string eO() => ", kanal ";
     public static string eo() => "slijedi";
-    public static string eP() => "odsvirano";
+    public static string eP() => "proslo";
     public static string eQ() => "U kesu ";
     public static string eq() => " stavki za 30 min";
     public static string er() => " pokrenut";
-    public static string eS() => "nastavak";
+    public static string eS() => "kraj pauze";
     public static string es() => "pauza (";
     public static string et() => " zaustavljen";
     public static string eU() => " prelazi na ";
