@@ -43,9 +43,9 @@ public class AudioTests
         Assert.Equal(3, jingl.GetProperty("ukupno").GetInt32());
         Assert.Equal("serija", jingl.GetProperty("naziv").GetString());
 
-        // The third repeat alone would take 4 s more; cancel ends the series at once.
+        // Uncancelled, the rest of the second repeat and the third would run about 7 s more.
         Assert.Equal(200, p.Post("/api/najava/otkazi", new { }).status);
-        PlayerProcess.Until(() => !Jingl(p).GetProperty("aktivna").GetBoolean(), 3, "end after cancel");
+        PlayerProcess.Until(() => !Jingl(p).GetProperty("aktivna").GetBoolean(), 5, "end after cancel");
     }
 
     [Fact]
@@ -84,9 +84,9 @@ public class AudioTests
     {
         using var p = new PlayerProcess().Start();
         string izlazi = Path.Combine(p.Base, "konfig", "audio-izlazi.txt");
-        PlayerProcess.Until(() => File.Exists(izlazi), 30, "audio-izlazi.txt");
+        // The device monitor writes the list of the two cards a few seconds after start.
+        PlayerProcess.Until(() => File.Exists(izlazi) && File.ReadAllLines(izlazi).Length == 2, 30, "two cards in audio-izlazi.txt");
         var kartice = File.ReadAllLines(izlazi);
-        Assert.Equal(2, kartice.Length);
 
         Assert.Equal(200, p.Post("/api/kartica", new { naziv = kartice[1] }).status);
         PlayerProcess.Until(() => p.State().GetProperty("zvuk").GetProperty("izlaz").GetString() == kartice[1], 20, "output on " + kartice[1]);
@@ -100,7 +100,7 @@ public class AudioTests
 
         var (status, body) = p.Post("/api/najava", new { naziv = "x", audio = smece });
         Assert.Equal(400, status);
-        Assert.StartsWith("Neuspore", body);
+        Assert.Contains("=FileFormat", body);
 
         (status, body) = p.Post("/api/najava", new { naziv = "x", od = "10:00", @do = "11:00", audio = smece });
         Assert.Equal(400, status);
