@@ -1,6 +1,7 @@
 // Jobs 7 and 10: stream channels and the hub push, the player against the Servers stand-in's
 // radio and hub roles, each run as its own process.
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -14,26 +15,48 @@ public sealed class HubStreamTests
     [Fact]
     public void HubMessageIsLoggedAndStartsASyncPass()
     {
-        // The hub is on port 8092 of the first server; nothing answers the server's own port.
-        using var hub = StandIn.Start("hub", 8092);
-        using var p = new PlayerProcess(7, "127.0.0.1:" + PlayerProcess.FreePort()).Start();
-        PlayerProcess.Until(() => p.State().GetProperty("veza").GetProperty("hub").GetString() == "spojen", 60, "hub connected");
-
-        // Each sync pass fails to reach the server and logs it. Connecting woke a pass too, so
-        // the count is taken once it has stopped growing.
-        int prije = -1;
-        PlayerProcess.Until(() =>
+        // The server's port takes connections and counts them: each sync pass tries to reach it.
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int pokusaji = 0;
+        _ = Task.Run(async () =>
         {
-            int n = Prolazi(p);
-            bool isto = n > 0 && n == prije;
-            prije = n;
-            if (!isto) Thread.Sleep(3000);
-            return isto;
-        }, 90, "sync passes settled");
+            try
+            {
+                while (true)
+                {
+                    using var veza = await server.AcceptTcpClientAsync();
+                    Interlocked.Increment(ref pokusaji);
+                }
+            }
+            catch (Exception) { }
+        });
+        try
+        {
+            // The hub is on port 8092 of the first server.
+            using var hub = StandIn.Start("hub", 8092);
+            using var p = new PlayerProcess(7, "127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port).Start();
+            PlayerProcess.Until(() => p.State().GetProperty("veza").GetProperty("hub").GetString() == "spojen", 60, "hub connected");
 
-        hub.Post("/posalji", "nova lista");
-        PlayerProcess.Until(() => p.Get("/api/log").body.Contains("Hub poruka: nova lista"), 30, "hub message in the log");
-        PlayerProcess.Until(() => Prolazi(p) > prije, 15, "a sync pass after the hub message");
+            // Connecting woke a pass too, so the count is taken once it has stopped growing.
+            int prije = -1;
+            PlayerProcess.Until(() =>
+            {
+                int n = Volatile.Read(ref pokusaji);
+                bool isto = n > 0 && n == prije;
+                prije = n;
+                if (!isto) Thread.Sleep(3000);
+                return isto;
+            }, 90, "sync passes settled");
+
+            hub.Post("/posalji", "nova lista");
+            PlayerProcess.Until(() => p.Get("/api/log").body.Contains("Hub poruka: nova lista"), 30, "hub message in the log");
+            PlayerProcess.Until(() => Volatile.Read(ref pokusaji) > prije, 15, "a sync pass after the hub message");
+        }
+        finally
+        {
+            server.Stop();
+        }
     }
 
     [Fact]
@@ -93,8 +116,6 @@ public sealed class HubStreamTests
 
     private static bool Pauza(PlayerProcess p) => p.State().GetProperty("raspored").GetProperty("pauza").GetBoolean();
 
-    private static int Prolazi(PlayerProcess p) => Regex.Matches(p.Get("/api/log").body, "Player CMS: nijedan server ne odgovara").Count;
-
     /// <summary>The Servers stand-in in one role, on 127.0.0.1.</summary>
     private sealed class StandIn : IDisposable
     {
@@ -117,15 +138,21 @@ public sealed class HubStreamTests
             foreach (var a in new[] { dll, uloga, "--urls", "http://127.0.0.1:" + port }.Concat(opcije))
                 psi.ArgumentList.Add(a);
             var s = new StandIn(Process.Start(psi)!, port);
-            s._proces.OutputDataReceived += (_, _) => { };
+            // Kestrel says so once it listens; a port already taken ends the process instead.
+            var slusa = new ManualResetEventSlim();
+            s._proces.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) slusa.Set(); };
             s._proces.ErrorDataReceived += (_, _) => { };
             s._proces.BeginOutputReadLine();
             s._proces.BeginErrorReadLine();
-            PlayerProcess.Until(() =>
+            try
             {
-                try { using var t = new TcpClient("127.0.0.1", port); return true; }
-                catch (SocketException) { return !s._proces.HasExited ? false : throw new InvalidOperationException(uloga + " stand-in ended"); }
-            }, 60, uloga + " stand-in");
+                PlayerProcess.Until(() => slusa.IsSet || (s._proces.HasExited ? throw new InvalidOperationException($"{uloga} stand-in ended (port {port} taken?)") : false), 60, uloga + " stand-in");
+            }
+            catch
+            {
+                s.Dispose();
+                throw;
+            }
             return s;
         }
 
