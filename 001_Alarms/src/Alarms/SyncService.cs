@@ -358,7 +358,7 @@ internal sealed class SyncService
 
     /// <summary>Stavka je odsvirana kad njen opis počinje kao opis puštene stavke ili pjesme sa streama.</summary>
     private static bool Odsvirano(string komentar) =>
-        komentar != null && (komentar.StartsWith(Messages.FH()) || komentar.StartsWith(Messages.DG()));
+        komentar != null && (komentar.StartsWith(Messages.FH(), StringComparison.Ordinal) || komentar.StartsWith(Messages.DG(), StringComparison.Ordinal));
 
     private static void Akcije(IPlayer s)
     {
