@@ -291,7 +291,7 @@ namespace PlayerServer
         static NewTrackFileDC Opis(Fajl f)
         {
             var (b, md5) = Sifra.Fajl(Path.Combine(Podaci.Folder, f.Datoteka));
-            return new NewTrackFileDC { m_id = f.Id, m_name = Path.GetFileName(f.Datoteka), m_size = b.Length, m_fullPath = f.Datoteka, m_md5 = md5 };
+            return new NewTrackFileDC { m_id = f.Id, m_name = Path.GetFileName(f.Datoteka), m_size = b.Length, m_fullPath = f.Datoteka, m_md5 = f.Md5 ?? md5 };
         }
 
         public void DownloadTrackFileDataStart()

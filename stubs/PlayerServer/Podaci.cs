@@ -18,6 +18,8 @@ namespace PlayerServer
         public string Izvodjac;
         /// <summary>Trajanje u sekundama: atribut trajanje ili zaglavlje WAV fajla.</summary>
         public double Trajanje;
+        /// <summary>MD5 koji baza bilježi za fajl (atribut md5); bez njega se računa iz sadržaja.</summary>
+        public string Md5;
     }
 
     /// <summary>Pravilo po kojem se slaže lista: muzika u krug, džinglovi svakih N minuta.</summary>
@@ -116,6 +118,7 @@ namespace PlayerServer
                         Datoteka = Tekst(f, "datoteka"),
                         Naziv = Tekst(f, "naziv"),
                         Izvodjac = Tekst(f, "izvodjac"),
+                        Md5 = f.Attribute("md5")?.Value,
                     };
                     fajl.Trajanje = f.Attribute("trajanje") != null
                         ? double.Parse(f.Attribute("trajanje").Value, CultureInfo.InvariantCulture)

@@ -33,6 +33,10 @@ public sealed class SyncTests
         PlayerProcess.Until(() => Kes(p).ContainsKey(101) && p.State().GetProperty("raspored").GetProperty("stavki").GetInt32() > 0, 60, "own list and file");
         Assert.Equal(server.Wav[101], Alarms.Cipher.Decrypt(File.ReadAllBytes(Path.Combine(p.Base, "podaci", "a.wav"))));
         Assert.Equal(Kes(p)[101], Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(Path.Combine(p.Base, "podaci", "a.wav")))));
+        // A file whose MD5 does not match the server's is refused and not kept.
+        PlayerProcess.Until(() => server.Primljeno("preuzimanja").Any(r => r[2] == "104" && r[4] == "greska"), 60, "refused file 104");
+        Assert.False(Kes(p).ContainsKey(104));
+        Assert.False(File.Exists(Path.Combine(p.Base, "podaci", "c.wav")));
 
         // The schedule plays the channel its period names, under that channel's list and files;
         // another channel then overrides it until the period ends.
@@ -115,6 +119,7 @@ public sealed class SyncTests
             KrajPerioda = sada.Date.AddMinutes(_do);
             File.WriteAllBytes(Path.Combine(_folder, "a.wav"), Wav[101]);
             File.WriteAllBytes(Path.Combine(_folder, "b.wav"), Wav[102]);
+            File.WriteAllBytes(Path.Combine(_folder, "c.wav"), Tonovi(1));
             Pisi();
 
             var izlaz = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
@@ -139,6 +144,7 @@ public sealed class SyncTests
               <fajlovi>
                 <fajl id="101" datoteka="a.wav" naziv="Ton A" />
                 <fajl id="102" datoteka="b.wav" naziv="Ton B" />
+                <fajl id="104" datoteka="c.wav" naziv="Ton C" md5="0123456789abcdef0123456789abcdef" />
               </fajlovi>
               <kanali>
                 <kanal id="11" naziv="Muzika" redoslijed="1" status="1" podrazumijevani="true"><lista muzika="101" sati="1" /></kanal>
@@ -149,7 +155,7 @@ public sealed class SyncTests
               <seme><sema id="5" naziv="Dan" status="1"><stavka dan="{_dan}" od="{_od}" do="{_do}" kanal="13" /></sema></seme>
               <plejeri>
                 <plejer id="1" naziv="Prodavnica Test">
-                  <lista muzika="101" sati="1" />
+                  <lista muzika="101,104" sati="1" />
                   <postavka kljuc="KANAL" vrijednost="0" />
                   <postavka kljuc="JACINA" vrijednost="40" />
                   <postavka kljuc="MOD" vrijednost="FAJL" korisnikMijenja="false" />
