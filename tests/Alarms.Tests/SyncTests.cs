@@ -53,8 +53,12 @@ public sealed class SyncTests
         Assert.Equal(11, Kanal(p).GetProperty("svira").GetInt32());
         Assert.Equal(server.KrajPerioda.ToString("HH:mm"), Kanal(p).GetProperty("sema").GetProperty("rucnoDo").GetString());
         PlayerProcess.Until(() => server.Primljeno("stanje").Any(r => r[2] == "KANAL" && r[3] == "11"), 30, "playing channel on the server");
+        // The server locks the channel setting, its value unchanged: the override ends at once.
+        server.Pisi(kanalZakljucan: true);
+        Assert.Equal(200, p.Post("/api/sync", new { }).status);
+        PlayerProcess.Until(() => Kanal(p).GetProperty("svira").GetInt32() == 13, 30, "override ended by the lock");
 
-        // A due item (of the node's list or of channel 11) is refused by the licence check; its
+        // A due item (of the node's list or of a channel) is refused by the licence check; its
         // entry reaches the server as statistics and leaves the action log.
         string? pocetak = null;
         PlayerProcess.Until(() => (pocetak = server.Primljeno("statistika").Select(r => (r[2], r[4])).Concat(server.Primljeno("kanal-statistika").Select(r => (r[3], r[7])))
@@ -139,7 +143,7 @@ public sealed class SyncTests
         }
 
         /// <summary>Writes podaci.xml.</summary>
-        public void Pisi(bool drugiRadio = false) => File.WriteAllText(Path.Combine(_folder, "podaci.xml"), $"""
+        public void Pisi(bool drugiRadio = false, bool kanalZakljucan = false) => File.WriteAllText(Path.Combine(_folder, "podaci.xml"), $"""
             <cms>
               <fajlovi>
                 <fajl id="101" datoteka="a.wav" naziv="Ton A" />
@@ -156,7 +160,7 @@ public sealed class SyncTests
               <plejeri>
                 <plejer id="1" naziv="Prodavnica Test">
                   <lista muzika="101,104" sati="1" />
-                  <postavka kljuc="KANAL" vrijednost="0" />
+                  {(kanalZakljucan ? "<postavka kljuc=\"KANAL\" vrijednost=\"-5\" korisnikMijenja=\"false\" />" : "<postavka kljuc=\"KANAL\" vrijednost=\"0\" />")}
                   <postavka kljuc="JACINA" vrijednost="40" />
                   <postavka kljuc="MOD" vrijednost="FAJL" korisnikMijenja="false" />
                 </plejer>

@@ -552,11 +552,11 @@ namespace Alarms
           var putanja = Path.Combine(_root, naziv);
 
           _fajlovi.TryGetValue(id, out var stari);
+          File.Move(tmp, putanja, true);
+
           if (stari != null && stari.Naziv != naziv) {
             try { File.Delete(Path.Combine(_root, stari.Naziv)); } catch { }
           }
-
-          File.Move(tmp, putanja, true);
 
           bool kanalskiNovi = kanalski && (stari == null || stari.Kanalski);
           _fajlovi[id] = new CachedFile {

@@ -85,6 +85,7 @@ namespace Alarms
                         if (lines.Length > NajviseZapisa)
                         {
                             File.WriteAllLines(_putanja, lines.Skip(lines.Length - NajviseZapisa));
+                            _odrezano += lines.Length - NajviseZapisa;
                         }
                     }
                 }
@@ -144,6 +145,7 @@ namespace Alarms
             {
                 try
                 {
+                    _odrezano = 0;
                     if (!File.Exists(_putanja))
                     {
                         return (akcije, 0);
@@ -201,8 +203,9 @@ namespace Alarms
                     }
 
                     // Skipping at least as many lines as the file holds leaves nothing, and then
-                    // the file itself is deleted.
-                    string[] ostatak = File.ReadAllLines(_putanja).Skip(count).ToArray();
+                    // the file itself is deleted. Lines that a trim in Append already dropped
+                    // since ReadRecent are not skipped again.
+                    string[] ostatak = File.ReadAllLines(_putanja).Skip(count - _odrezano).ToArray();
                     if (ostatak.Length == 0)
                     {
                         File.Delete(_putanja);
@@ -223,5 +226,10 @@ namespace Alarms
         /// This one lock guards every read and write of the file in this class.
         /// </summary>
         private static readonly object _brava = new object();
+
+        /// <summary>
+        /// Lines that Append trimmed from the front since the last ReadRecent.
+        /// </summary>
+        private static int _odrezano;
     }
 }

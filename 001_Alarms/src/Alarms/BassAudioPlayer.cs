@@ -1360,10 +1360,10 @@ internal sealed class BassAudioPlayer
                 int pocetak = meta.IndexOf(kljuc, StringComparison.Ordinal);
                 if (pocetak < 0) return null;
                 // Skips the key and one character, the opening quote. The title runs up to the
-                // next ';', or when there is no ';' it is the rest with quotes and semicolons
+                // next "';", or when there is none it is the rest with quotes and semicolons
                 // trimmed from the end. The closing quote before the ';' is dropped too.
                 pocetak += kljuc.Length + 1;
-                int kraj = meta.IndexOf(";", pocetak, StringComparison.Ordinal);
+                int kraj = meta.IndexOf("';", pocetak, StringComparison.Ordinal);
                 return kraj > pocetak ? meta.Substring(pocetak, kraj - pocetak).TrimEnd('\'') : meta[pocetak..].TrimEnd('\'', ';');
             }
             catch

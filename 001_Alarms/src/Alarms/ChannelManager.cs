@@ -708,6 +708,9 @@ namespace Alarms
             }
         }
 
+        /// <summary>The handler StartMonitor attaches and StopMonitor removes.</summary>
+        static Action<string> _naPromjenu;
+
         /// <summary>
         /// Does nothing while _cts is set. The handler turns ParentalLock changes into loop work:
         /// one key forces a reconnect, a selection change drops any override and notifies, and all
@@ -721,7 +724,7 @@ namespace Alarms
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
 
-            ParentalLock.Promijenjeno += kljuc =>
+            ParentalLock.Promijenjeno += _naPromjenu = kljuc =>
             {
                 if (kljuc == Messages.Cj())
                     _ponovoSpoji = true;
@@ -744,6 +747,7 @@ namespace Alarms
         /// </summary>
         public static void StopMonitor()
         {
+            ParentalLock.Promijenjeno -= _naPromjenu;
             _cts?.Cancel();
             _cts = null;
             _probudi.Set();

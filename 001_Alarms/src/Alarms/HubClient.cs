@@ -100,6 +100,7 @@ public static class HubClient
                 Stanje = Messages.Gs() + x.Message;
                 Log.LogThrottled(Messages.Gr(), Messages.GT(), x);
             }
+            catch when (r.IsCancellationRequested) { }  // stop while connecting: dispose below
 
             // A live or reconnecting connection is rechecked every 60 s. Otherwise the wait grows
             // with failures: u = 3 gives 30 s, and u of 30 or more caps at 300 s.

@@ -84,15 +84,15 @@ internal static class PlaybackScheduler
         catch (Exception x) { Log.LogException(Messages.bo(), x); _p = null; _audio = null; }
     }
 
-    private static void Save()
+    private static void Save(bool noviZvuk = false)
     {
         try
         {
             if (_p == null || _audio == null) { DeleteFiles(); return; }
             File.WriteAllText(_json!, System.Text.Json.JsonSerializer.Serialize(_p));
-            // The audio is written only when its file is missing or its length differs, so the
-            // frequent saves from Record rewrite just the JSON.
-            if (!File.Exists(_bin) || new FileInfo(_bin!).Length != _audio.Length) File.WriteAllBytes(_bin!, _audio);
+            // The audio is written for a new booking, or when its file is missing or its length
+            // differs, so the frequent saves from Record rewrite just the JSON.
+            if (noviZvuk || !File.Exists(_bin) || new FileInfo(_bin!).Length != _audio.Length) File.WriteAllBytes(_bin!, _audio);
         }
         catch (Exception x) { Log.LogException(Messages.bP(), x); }
     }
@@ -140,11 +140,12 @@ internal static class PlaybackScheduler
         if (ac == null) { z = Messages.Bc() + ad + Messages.Q(); return false; }
         BassAudioPlayer.Instance.ReleaseStream(ac);  // samo provjera da se audio može učitati
         var ae = ClockSync.Sada;
+        ScheduleData af;
         lock (_brava)
         {
             // Replaces any previous booking together with its Obradjeno history. ZadnjiTicks is
             // set to now, so slots already past today count as resolved and never play.
-            _p = new ScheduleData
+            _p = af = new ScheduleData
             {
                 Naziv = string.IsNullOrWhiteSpace(s) ? Messages.Bb() : s.Trim(),
                 Jacina = Math.Clamp(t, 0, 100),
@@ -159,10 +160,10 @@ internal static class PlaybackScheduler
             _audio = r;
             // Jednokratni raspored čiji su današnji termini već prošli počinje sutra
             if (!y && OccurrencesOn(_p, ae.Date).All(cx => cx <= ae)) _p.PrviDanTicks = ae.Date.AddDays(1).Ticks;
-            Save();
+            Save(true);
         }
-        var az = Messages.bs() + _p.Naziv + Messages.bm() + FormatMinutes(aa) + Messages.bN() + FormatMinutes(ab) + Messages.aC() + x + Messages.X();
-        Log.LogInfo(az + (y ? Messages.bO() : Messages.bn()) + Messages.Bd() + _p.Jacina + Messages.BE() + _p.Muzika + Messages.aY());
+        var az = Messages.bs() + af.Naziv + Messages.bm() + FormatMinutes(aa) + Messages.bN() + FormatMinutes(ab) + Messages.aC() + x + Messages.X();
+        Log.LogInfo(az + (y ? Messages.bO() : Messages.bn()) + Messages.Bd() + af.Jacina + Messages.BE() + af.Muzika + Messages.aY());
         return true;
     }
 
@@ -177,17 +178,17 @@ internal static class PlaybackScheduler
 
     /// <summary>Najraniji još neobrađen termin (nakon <c>ZadnjiTicks</c>).
     /// Dnevni raspored gleda četiri dana počevši od dana prije zadnjeg termina (ili danas, ako je ranije);
-    /// jednokratni startni dan i sutra, ciklus se ne nastavlja.</summary>
+    /// jednokratni samo startni dan (termini iza ponoći su već u njemu), ciklus se ne nastavlja.</summary>
     private static DateTime? NextOccurrence(ScheduleData r, DateTime s)
     {
         var t = new DateTime(r.PrviDanTicks);
         // A daily booking scans four days, starting one day before the earlier of ZadnjiTicks and
         // now. The extra earlier day catches slots from a window that crossed midnight. Example:
         // ZadnjiTicks today 12:00 scans yesterday through the day after tomorrow and returns the
-        // first slot later than 12:00. A one-time booking scans only PrviDan and the day after it.
-        // It returns null once all those slots are resolved.
+        // first slot later than 12:00. A one-time booking scans only PrviDan, whose slots already
+        // roll past midnight. It returns null once all those slots are resolved.
         var v = r.Dnevno ? new DateTime(Math.Min(r.ZadnjiTicks, s.Ticks)).Date.AddDays(-1) : t;
-        for (var u = 0; u < (r.Dnevno ? 4 : 2); u++)
+        for (var u = 0; u < (r.Dnevno ? 4 : 1); u++)
             foreach (var w in OccurrencesOn(r, v.AddDays(u))) if (w.Ticks > r.ZadnjiTicks) return w;
         return null;
     }

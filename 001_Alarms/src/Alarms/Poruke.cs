@@ -228,7 +228,8 @@ public static class ParentalLock
                 return;
             }
         }
-        else if (staraZakljucaj != noviZakljucaj)
+        // A changed lock flag is told to listeners even when the value itself is not applied.
+        if (staraZakljucaj != noviZakljucaj)
         {
             ObavijestiPromjenu(komanda);
         }

@@ -316,24 +316,28 @@ public abstract class DeviceHostBase : IPlatform
     /// </summary>
     public string GetSelectedCard()
     {
-        PlayerSettings konfig =
-            GetSettings();
-        DateTime konfigMs =
-            ParentalLock.ReadTimestamp(Messages.Ci());
-        DateTime konfigVrijeme =
-            _konfigVrijeme ==
-                DateTime.MinValue
-                ?
-                DateTime.MinValue :
-                _konfigVrijeme
-                    .ToLocalTime();
-        return konfigMs >
-            konfigVrijeme ?
-            ParentalLock.ReadSetting(
-                Messages
-                    .Ci()) :
-            konfig
-                .ZvucnaKartica;
+        // Under the settings lock, so the file time belongs to the settings read here.
+        lock (_brava)
+        {
+            PlayerSettings konfig =
+                GetSettings();
+            DateTime konfigMs =
+                ParentalLock.ReadTimestamp(Messages.Ci());
+            DateTime konfigVrijeme =
+                _konfigVrijeme ==
+                    DateTime.MinValue
+                    ?
+                    DateTime.MinValue :
+                    _konfigVrijeme
+                        .ToLocalTime();
+            return konfigMs >
+                konfigVrijeme ?
+                ParentalLock.ReadSetting(
+                    Messages
+                        .Ci()) :
+                konfig
+                    .ZvucnaKartica;
+        }
     }
 
     public (long Total,
