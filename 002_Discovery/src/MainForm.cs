@@ -188,7 +188,8 @@ internal sealed class MainForm : Form
         {
             if (niz != null)
             {
-                logotip.Image = new System.Drawing.Bitmap(niz);
+                // A copy, since a bitmap needs its source stream for as long as it lives.
+                using (var izvorna = new System.Drawing.Bitmap(niz)) logotip.Image = new System.Drawing.Bitmap(izvorna);
             }
         }
         var oznaka = new Label
@@ -617,7 +618,7 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Dugme ispod poruke: otvara stranicu za preuzimanje preglednika ako on nedostaje, a inače ponovo provjerava server.
+    /// Dugme ispod poruke: otvara stranicu za preuzimanje preglednika ako on nedostaje, ponovo pokreće preglednik koji se nije pokrenuo, a inače ponovo provjerava server.
     /// </summary>
     private void OnClickedServer()
     {
@@ -635,6 +636,11 @@ internal sealed class MainForm : Form
             catch
             {
             }
+        }
+        else if (!_webSpreman)
+        {
+            // A browser that failed to start is started again; the timer's checks then open the page.
+            _ = PokreniWeb();
         }
         else
         {

@@ -77,37 +77,43 @@ internal static class NetworkScanner
         // its slot back in finally, so at most 96 run at once.
         using var brana = new SemaphoreSlim(96);
         var zadaci = new List<Task>();
-        foreach (IPAddress ip in kandidati)
-        foreach (int p in vrata)
+        try
         {
-            await brana.WaitAsync(CancelToken).ConfigureAwait(false);
-            var t = ip;
-            var port = p;
-            zadaci.Add(Task.Run(async () =>
+            foreach (IPAddress ip in kandidati)
+            foreach (int p in vrata)
             {
-                // Any failure, including timeouts and refused connections, just means no device at
-                // that address and port.
-                try
+                await brana.WaitAsync(CancelToken).ConfigureAwait(false);
+                var t = ip;
+                var port = p;
+                zadaci.Add(Task.Run(async () =>
                 {
-                    var pak = await FetchDeviceAsync(Client, t, port, CancelToken).ConfigureAwait(false);
-                    if (pak != null) nalaz(pak);
-                }
-                catch { }
-                finally
-                {
-                    brana.Release();
-                    // Interlocked is needed because probes finish concurrently on pool threads.
-                    int odgovoreno = Interlocked.Increment(ref gotovo);
-                    // Progress fires every 16 completions and on the last one. With 254 hosts and
-                    // 2 ports (Total 508) that is 16, 32, …, 496, then 508. Both nalaz and
-                    // napredak run on pool threads, not on the caller's thread.
-                    if (odgovoreno % 16 == 0 || odgovoreno == Total)
-                        napredak(odgovoreno, Total);
-                }
-            }, CancelToken));
+                    // Any failure, including timeouts and refused connections, just means no device at
+                    // that address and port.
+                    try
+                    {
+                        var pak = await FetchDeviceAsync(Client, t, port, CancelToken).ConfigureAwait(false);
+                        if (pak != null) nalaz(pak);
+                    }
+                    catch { }
+                    finally
+                    {
+                        brana.Release();
+                        // Interlocked is needed because probes finish concurrently on pool threads.
+                        int odgovoreno = Interlocked.Increment(ref gotovo);
+                        // Progress fires every 16 completions and on the last one. With 254 hosts and
+                        // 2 ports (Total 508) that is 16, 32, …, 496, then 508. Both nalaz and
+                        // napredak run on pool threads, not on the caller's thread.
+                        if (odgovoreno % 16 == 0 || odgovoreno == Total)
+                            napredak(odgovoreno, Total);
+                    }
+                }, CancelToken));
+            }
         }
-        // Returns only after every started probe has finished.
-        await Task.WhenAll(zadaci).ConfigureAwait(false);
+        finally
+        {
+            // Returns only after every started probe has finished, a cancelled scan too.
+            await Task.WhenAll(zadaci).ConfigureAwait(false);
+        }
     }
 
     public static async Task<Device?> FetchDeviceAsync(
@@ -143,7 +149,7 @@ internal static class NetworkScanner
             string model = ProcitajString(sys, "icecast_model");
             string lokacija = ProcitajString(sys, "icecast_location");
             // A missing or non-integer num_presets counts as 0.
-            int kolicina = sys.TryGetProperty("num_presets", out var np) && np.TryGetInt32(out int n) ? n : 0;
+            int kolicina = sys.TryGetProperty("num_presets", out var np) && np.ValueKind == JsonValueKind.Number && np.TryGetInt32(out int n) ? n : 0;
 
             var dijelovi = new List<string>();
             // An empty or blank name falls back to the IP text.

@@ -24,7 +24,12 @@ internal static class StartupRegistry
             !string.Equals(Path.GetFullPath(folder).TrimEnd('\\', '/'),
                            AppContext.BaseDirectory.TrimEnd('\\', '/'),
                            StringComparison.OrdinalIgnoreCase))
-            put += " --folder=\"" + folder.TrimEnd('\\') + "\"";
+        {
+            // The full path, so the logon start opens this folder; a trailing backslash is doubled
+            // so that it does not escape the closing quote ("C:\\" reads as C:\).
+            string puna = Path.GetFullPath(folder);
+            put += " --folder=\"" + puna + (puna.EndsWith("\\") ? "\\" : "") + "\"";
+        }
 
         k.SetValue(Naziv, put);
     }

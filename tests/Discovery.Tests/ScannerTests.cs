@@ -37,7 +37,27 @@ public class ScannerTests
     public async Task FetchDevice_NoDevice_ForOtherAnswers(string tijelo)
     {
         int port = Okolina.SlobodanPort();
-        using var server = new HttpListener();
+        using var server = Odgovara(port, tijelo);
+        using var http = new HttpClient();
+
+        Assert.Null(await NetworkScanner.FetchDeviceAsync(http, IPAddress.Loopback, port, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task FetchDevice_PresetCountThatIsNoNumber_CountsAsZero()
+    {
+        int port = Okolina.SlobodanPort();
+        using var server = Odgovara(port, "{\"system\":{\"icecast_name\":\"Sala\",\"num_presets\":\"3\"},\"device\":{}}");
+        using var http = new HttpClient();
+
+        Device? d = await NetworkScanner.FetchDeviceAsync(http, IPAddress.Loopback, port, CancellationToken.None);
+        Assert.Equal("Sala   —   127.0.0.1:" + port, d?.DisplayName);
+    }
+
+    // Answers one request on 127.0.0.1:port with the given body.
+    private static HttpListener Odgovara(int port, string tijelo)
+    {
+        var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         _ = Task.Run(async () =>
@@ -47,9 +67,7 @@ public class ScannerTests
             await ctx.Response.OutputStream.WriteAsync(b);
             ctx.Response.Close();
         });
-        using var http = new HttpClient();
-
-        Assert.Null(await NetworkScanner.FetchDeviceAsync(http, IPAddress.Loopback, port, CancellationToken.None));
+        return server;
     }
 
     [Fact]
