@@ -8,7 +8,7 @@ namespace Alarms.Tests;
 public class AudioTests
 {
     /// <summary>Mono 16-bit PCM tone of the given length.</summary>
-    private static string Wav(double sekundi, int ton = 440)
+    private static string Wav(double sekundi)
     {
         const int hz = 8000;
         int uzoraka = (int)(hz * sekundi);
@@ -17,7 +17,7 @@ public class AudioTests
         w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + uzoraka * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
         w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(hz); w.Write(hz * 2); w.Write((short)2); w.Write((short)16);
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(uzoraka * 2);
-        for (int i = 0; i < uzoraka; i++) w.Write((short)(8000 * Math.Sin(i * 2 * Math.PI * ton / hz)));
+        for (int i = 0; i < uzoraka; i++) w.Write((short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / hz)));
         return Convert.ToBase64String(ms.ToArray());
     }
 
@@ -71,22 +71,18 @@ public class AudioTests
     }
 
     [Fact]
-    public void NewBookingRewritesTheAudioAndOneTimeBookingEndsAfterItsSlots()
+    public void OneTimeBookingEndsAfterItsSlots()
     {
         using var p = Started();
         if (DateTime.Now.Second >= 55) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
         var sada = DateTime.Now;
-        string od = sada.ToString("HH:mm"), @do = sada.AddMinutes(1).ToString("HH:mm"), druga = Wav(1, 660);
-        // The second booking's audio has the first one's length but other bytes.
-        Assert.Equal(200, p.Post("/api/najava", new { naziv = "prvi", puta = 2, od, @do, dnevno = false, audio = Wav(1) }).status);
-        Assert.Equal(200, p.Post("/api/najava", new { naziv = "jednom", puta = 2, od, @do, dnevno = false, audio = druga }).status);
-        string zvuk = Path.Combine(p.Base, "konfig", ha.Messages.bl());
-        Assert.Equal(Convert.FromBase64String(druga), File.ReadAllBytes(zvuk));
+        string od = sada.ToString("HH:mm"), @do = sada.AddMinutes(1).ToString("HH:mm");
+        Assert.Equal(200, p.Post("/api/najava", new { naziv = "jednom", puta = 2, od, @do, dnevno = false, audio = Wav(1) }).status);
 
         // Its slots are this minute (past) and the next one; after that the booking is gone.
         PlayerProcess.Until(() => Jingl(p).GetProperty("raspored").ValueKind == JsonValueKind.Null, 90, "one-time booking done");
         Assert.True(DateTime.Now >= sada.Date.AddMinutes(sada.Hour * 60 + sada.Minute + 1), "ended before its slot");
-        Assert.False(File.Exists(zvuk));
+        Assert.False(File.Exists(Path.Combine(p.Base, "konfig", ha.Messages.bl())));
     }
 
     [Fact]

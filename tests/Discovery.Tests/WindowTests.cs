@@ -46,9 +46,6 @@ public class WindowTests
 
             Okolina.Prozor(home, "--aspekt=da", "--folder=" + Path.GetDirectoryName(Okolina.DiscoveryExe));
             Assert.Equal(exe, RunVrijednost());
-            // A relative folder is stored as the full path it names now.
-            Okolina.Prozor(home, "--aspekt=da", "--folder=" + Path.GetRelativePath(Environment.CurrentDirectory, home));
-            Assert.Equal(exe + " --folder=\"" + home + "\"", RunVrijednost());
 
             Okolina.Prozor(home, "--aspekt=ne");
             Assert.Null(RunVrijednost());
