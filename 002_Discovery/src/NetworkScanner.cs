@@ -77,43 +77,40 @@ internal static class NetworkScanner
         // its slot back in finally, so at most 96 run at once.
         using var brana = new SemaphoreSlim(96);
         var zadaci = new List<Task>();
-        try
+        foreach (IPAddress ip in kandidati)
+        foreach (int p in vrata)
         {
-            foreach (IPAddress ip in kandidati)
-            foreach (int p in vrata)
+            // A cancelled scan still waits for the probes it started, since they use the client
+            // and the slots.
+            try { await brana.WaitAsync(CancelToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) { await Task.WhenAll(zadaci).ConfigureAwait(false); throw; }
+            var t = ip;
+            var port = p;
+            zadaci.Add(Task.Run(async () =>
             {
-                await brana.WaitAsync(CancelToken).ConfigureAwait(false);
-                var t = ip;
-                var port = p;
-                zadaci.Add(Task.Run(async () =>
+                // Any failure, including timeouts and refused connections, just means no device at
+                // that address and port.
+                try
                 {
-                    // Any failure, including timeouts and refused connections, just means no device at
-                    // that address and port.
-                    try
-                    {
-                        var pak = await FetchDeviceAsync(Client, t, port, CancelToken).ConfigureAwait(false);
-                        if (pak != null) nalaz(pak);
-                    }
-                    catch { }
-                    finally
-                    {
-                        brana.Release();
-                        // Interlocked is needed because probes finish concurrently on pool threads.
-                        int odgovoreno = Interlocked.Increment(ref gotovo);
-                        // Progress fires every 16 completions and on the last one. With 254 hosts and
-                        // 2 ports (Total 508) that is 16, 32, …, 496, then 508. Both nalaz and
-                        // napredak run on pool threads, not on the caller's thread.
-                        if (odgovoreno % 16 == 0 || odgovoreno == Total)
-                            napredak(odgovoreno, Total);
-                    }
-                }, CancelToken));
-            }
+                    var pak = await FetchDeviceAsync(Client, t, port, CancelToken).ConfigureAwait(false);
+                    if (pak != null) nalaz(pak);
+                }
+                catch { }
+                finally
+                {
+                    brana.Release();
+                    // Interlocked is needed because probes finish concurrently on pool threads.
+                    int odgovoreno = Interlocked.Increment(ref gotovo);
+                    // Progress fires every 16 completions and on the last one. With 254 hosts and
+                    // 2 ports (Total 508) that is 16, 32, …, 496, then 508. Both nalaz and
+                    // napredak run on pool threads, not on the caller's thread.
+                    if (odgovoreno % 16 == 0 || odgovoreno == Total)
+                        napredak(odgovoreno, Total);
+                }
+            }, CancelToken));
         }
-        finally
-        {
-            // Returns only after every started probe has finished, a cancelled scan too.
-            await Task.WhenAll(zadaci).ConfigureAwait(false);
-        }
+        // Returns only after every started probe has finished.
+        await Task.WhenAll(zadaci).ConfigureAwait(false);
     }
 
     public static async Task<Device?> FetchDeviceAsync(
