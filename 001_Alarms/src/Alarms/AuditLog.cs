@@ -1,7 +1,7 @@
 /*
  * Keeps a file-based backlog of player actions, one separated line each. Initialize fixes the path
  * once, and Append adds a line and trims the file when it grows large. ReadRecent parses the
- * oldest lines into AkcijaDC records, and RemoveOldest then drops that many lines from the front.
+ * oldest lines into AkcijaDC records, and RemoveOldest then drops those lines from the front.
  * All file access shares one lock, and every method does nothing until Initialize has run. Each
  * Append also writes an info line to Log and signals SyncService.
  */
