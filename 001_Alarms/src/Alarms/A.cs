@@ -591,12 +591,12 @@ namespace Alarms
     /// <param name="potreban">Vraća da li je potrebna datoteka sa datim id.</param>
     /// <returns>Broj obrisanih datoteka.</returns>
     public int RemoveUnneeded(Func<int, bool> potreban) {
-      List<int> na;
-      lock (_brava) na = _fajlovi.Values
+      List<int> nepotrebni;
+      lock (_brava) nepotrebni = _fajlovi.Values
         .Where(f => f.Kanalski && !potreban(f.Id))
         .Select(f => f.Id)
         .ToList();
-      return na.Count == 0 ? 0 : RemoveFiles(na);
+      return nepotrebni.Count == 0 ? 0 : RemoveFiles(nepotrebni);
     }
 
     /// <summary>
@@ -794,9 +794,9 @@ namespace Alarms
         var red = File.ReadAllLines(put);
         if (red.Length == 0) return null;
 
-        var poruka = red[0].Split(';');
+        var zaglavlje = red[0].Split(';');
         var p = new PlaylistFile { IzmijenjenoUtc = File.GetLastWriteTimeUtc(put) };
-        if (poruka.Length >= 3) int.TryParse(poruka[2], out p.FadeSek);
+        if (zaglavlje.Length >= 3) int.TryParse(zaglavlje[2], out p.FadeSek);
 
         foreach (var st in red.Skip(1)) {
           var z = st.Split('|');

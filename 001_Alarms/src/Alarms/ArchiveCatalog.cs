@@ -214,14 +214,14 @@ namespace Alarms
             // When FileCache.Instance is null, no id is filtered out as already cached.
             var kes = FileCache.Instance;
             var rez = new List<int>();
-            var blok = PlaylistStore.LoadPlaylist(1, ChannelLabel(kanal));
+            var raspored = PlaylistStore.LoadPlaylist(1, ChannelLabel(kanal));
             // Only block 1 is searched for an item that is already playing at the window start.
-            var lastStavka = blok?.Stavke.LastOrDefault(s => s.Pocetak <= od);
+            var lastStavka = raspored?.Stavke.LastOrDefault(s => s.Pocetak <= od);
 
             // Stavka koja je počela prije intervala važi ako sljedeća ne počinje unutar 3 minute.
             if (lastStavka != null)
             {
-                var prva = blok.Stavke.FirstOrDefault(s => s.Pocetak > od);
+                var prva = raspored.Stavke.FirstOrDefault(s => s.Pocetak > od);
                 // Example: the window starts at 10:00 and the last item started at 9:50. If the
                 // next item starts at 10:02 (within 3 min), the 9:50 item is skipped; if it starts
                 // at 10:05, the 9:50 item is kept.

@@ -18,9 +18,9 @@ namespace Alarms
         private static readonly Dictionary<int, string> _nazivi = new ();
         private static string ? _putanja;
 
-        public static void Load (string r)
+        public static void Load (string folder)
         {
-            _putanja = Path.Combine (r, Messages.dE ());
+            _putanja = Path.Combine (folder, Messages.dE ());
             lock (_brava)
             {
                 _nazivi.Clear();
@@ -45,21 +45,21 @@ namespace Alarms
                 }
             }
         }
-        public static string ? GetName (int r) // null ako nema u kešu (treba dohvat)
+        public static string ? GetName (int id) // null ako nema u kešu (treba dohvat)
         {
             string ? n;
-            lock (_brava) { _nazivi.TryGetValue (r, out n); }
+            lock (_brava) { _nazivi.TryGetValue (id, out n); }
             // A missing entry and a blank name both return null; any other name is passed through
             // NazivPjesme.Ocisti.
             return string.IsNullOrWhiteSpace (n) ? null : CleanTitle (n);
         }
-        public static string CleanTitle (string r) => NazivPjesme.Ocisti (r);
-        public static List<int> FilterMissing (IEnumerable<int> r)
+        public static string CleanTitle (string naziv) => NazivPjesme.Ocisti (naziv);
+        public static List<int> FilterMissing (IEnumerable<int> ids)
         {
             lock (_brava)
-                return r.Where (id => id > 0 && !_nazivi.ContainsKey (id)).Distinct().ToList();
+                return ids.Where (id => id > 0 && !_nazivi.ContainsKey (id)).Distinct().ToList();
         }
-        public static void SaveNames (IEnumerable<int> r, IEnumerable<(int Id, string Naziv)> dobijeni)
+        public static void SaveNames (IEnumerable<int> ids, IEnumerable<(int Id, string Naziv)> dobijeni)
         {
             // Until Load has set the path, nothing is stored, not even in memory.
             if (_putanja == null) return;
@@ -68,7 +68,7 @@ namespace Alarms
             {
                 // If the server returned an id twice, only its first name is kept.
                 var mapa = dobijeni.GroupBy (d => d.Id).ToDictionary (g => g.Key, g => g.First().Naziv ?? Messages.L());
-                foreach (int id in r.Distinct())
+                foreach (int id in ids.Distinct())
                 {
                     // Ids already cached are skipped, so the file only gains lines for new ids.
                     if (_nazivi.ContainsKey (id)) continue;

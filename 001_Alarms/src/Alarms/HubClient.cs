@@ -27,103 +27,103 @@ public static class HubClient
     }
 
     /// <summary>Nakon 3 s spaja se na SignalR hub servera i javlja promjene preko <see cref="Promjena"/>; reconnect automatski.</summary>
-    internal static async Task RunAsync(CancellationToken r)
+    internal static async Task RunAsync(CancellationToken token)
     {
         // The continuation swallows the cancellation, so a stop during the first wait falls
         // through to the loop condition and exits.
-        await Task.Delay(3000, r).ContinueWith(_ => { });
+        await Task.Delay(3000, token).ContinueWith(_ => { });
 
-        // s is the current connection, t is the URL it was built for, and u counts consecutive
-        // failed passes for the back-off below.
-        HubConnection? s = null;
-        string? t = null;
-        var u = 0;
-        while (!r.IsCancellationRequested)
+        // veza is the current connection, adresa is the URL it was built for, and neuspjeha counts
+        // consecutive failed passes for the back-off below.
+        HubConnection? veza = null;
+        string? adresa = null;
+        var neuspjeha = 0;
+        while (!token.IsCancellationRequested)
         {
             try
             {
-                var v = Application.Platforma.GetSettings();
-                string? w = v.PlayerId > 0 && v.Serveri.Count > 0
-                    ? $"{Messages.Gc()}{v.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.GP()}{v.PlayerId}{Messages.Gp()}{Uri.EscapeDataString(Application.Platforma.Naziv + Messages.az() + Application.Platforma.Verzija)}"
+                var postavke = Application.Platforma.GetSettings();
+                string? novaAdresa = postavke.PlayerId > 0 && postavke.Serveri.Count > 0
+                    ? $"{Messages.Gc()}{postavke.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.GP()}{postavke.PlayerId}{Messages.Gp()}{Uri.EscapeDataString(Application.Platforma.Naziv + Messages.az() + Application.Platforma.Verzija)}"
                     : null;
                 // A changed or now-null URL disposes the old connection, so the branch below
                 // builds a fresh one for the new address.
-                if (w != t && s != null) try { await s.DisposeAsync(); } catch { }
-                if (w != t) s = null;
-                t = w;
-                if (t == null) Stanje = Messages.GQ();
-                else if (s == null || s.State == HubConnectionState.Disconnected)
+                if (novaAdresa != adresa && veza != null) try { await veza.DisposeAsync(); } catch { }
+                if (novaAdresa != adresa) veza = null;
+                adresa = novaAdresa;
+                if (adresa == null) Stanje = Messages.GQ();
+                else if (veza == null || veza.State == HubConnectionState.Disconnected)
                 {
                     // Handlers are attached only when a connection object is created, so
                     // restarting a disconnected one never registers them twice.
-                    if (s == null)
+                    if (veza == null)
                     {
-                        s = new HubConnectionBuilder()
-                            .WithUrl(t)
+                        veza = new HubConnectionBuilder()
+                            .WithUrl(adresa)
                             .WithAutomaticReconnect(new RetryPolicy())
                             .Build();
-                        s.On(Messages.Gq(), (string m) =>
+                        veza.On(Messages.Gq(), (string m) =>
                         {
                             Log.LogInfo(Messages.GM() + m);
                             Raise(m);
                         });
-                        s.Reconnecting += _ =>
+                        veza.Reconnecting += _ =>
                         {
                             Stanje = Messages.Gm();
                             return Task.CompletedTask;
                         };
-                        s.Reconnected += _ =>
+                        veza.Reconnected += _ =>
                         {
                             Stanje = Messages.GN();
                             Log.LogInfo(Messages.Gn());
                             Raise(Messages.GO());
                             return Task.CompletedTask;
                         };
-                        s.Closed += x =>
+                        veza.Closed += x =>
                         {
                             Stanje = Messages.Go() + (x != null ? Messages.p() + x.Message : Messages.L());
                             return Task.CompletedTask;
                         };
                     }
                     Stanje = Messages.GR();
-                    await s.StartAsync(r);
+                    await veza.StartAsync(token);
                     Stanje = Messages.GN();
-                    u = 0;
+                    neuspjeha = 0;
                     Log.FlushRepeats(Messages.Gr());
-                    Log.LogInfo($"{Messages.GS()}{v.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.Q()}");
+                    Log.LogInfo($"{Messages.GS()}{postavke.Serveri[0].Item1}{Messages.bq()}{Port}{Messages.Q()}");
                     Raise(Messages.GO());  // prvo stanje/sadržaj odmah po uspostavi (ne čekati sljedeću promjenu)
                 }
             }
-            catch (Exception x) when (!r.IsCancellationRequested)
+            catch (Exception x) when (!token.IsCancellationRequested)
             {
-                u++;
+                neuspjeha++;
                 Stanje = Messages.Gs() + x.Message;
                 Log.LogThrottled(Messages.Gr(), Messages.GT(), x);
             }
-            catch when (r.IsCancellationRequested) { }  // stop while connecting: dispose below
+            catch when (token.IsCancellationRequested) { }  // stop while connecting: dispose below
 
             // A live or reconnecting connection is rechecked every 60 s. Otherwise the wait grows
-            // with failures: u = 3 gives 30 s, and u of 30 or more caps at 300 s.
-            var t2 = s?.State == HubConnectionState.Connected || s?.State == HubConnectionState.Reconnecting
+            // with failures: neuspjeha = 3 gives 30 s, and neuspjeha of 30 or more caps at 300 s.
+            var cekanje = veza?.State == HubConnectionState.Connected || veza?.State == HubConnectionState.Reconnecting
                 ? TimeSpan.FromSeconds(60)
-                : TimeSpan.FromSeconds(Math.Min(300, 10 * Math.Max(1, u)));
-            try { await Task.Delay(t2, r); } catch (OperationCanceledException) { }
+                : TimeSpan.FromSeconds(Math.Min(300, 10 * Math.Max(1, neuspjeha)));
+            try { await Task.Delay(cekanje, token); } catch (OperationCanceledException) { }
         }
-        if (s != null) try { await s.DisposeAsync(); } catch { }
+        if (veza != null) try { await veza.DisposeAsync(); } catch { }
         Stanje = Messages.eT();
     }
 
-    private static void Raise(string r)
+    private static void Raise(string poruka)
     {
         try
         {
             // A throwing subscriber is logged below instead of escaping into the hub callback or
             // the connect loop.
-            Promjena?.Invoke(r);
+            Promjena?.Invoke(poruka);
         }
-        catch (Exception s)
+        catch (Exception e)
         {
-            Log.LogThrottled(Messages.bj(), Messages.bK(), s);
+            Log.LogThrottled(Messages.bj(), Messages.bK(), e);
         }
     }
 

@@ -18,9 +18,9 @@ namespace Alarms
         string NazivUredjaja => Environment.MachineName;
         DateTime PaljenjeUredjaja { get; }
         PlayerSettings GetSettings();        // učitaj konfiguraciju
-        bool TryValidate (out string ? p);
+        bool TryValidate (out string ? razlog);
         IDisposable BeginSession ();
-        (long Total, long Available) GetStorageUsage (string d);
+        (long Total, long Available) GetStorageUsage (string putanja);
         void Refresh () { }
         /// <summary>
         /// Application.Start hands this method itself to BassAudioPlayer, so the player can query

@@ -106,9 +106,9 @@ internal sealed class PlayoutChannel
     /// </summary>
     private void LoadLastStart()
     {
-        long dExVzet = KeyValueStore.GetLong(KljucZadnjeg, -1L);
-        _zadnjiNepoznat = dExVzet < 0L;
-        _zadnjiPocetakPolje = dExVzet < 0L ? DateTime.MinValue : new DateTime(dExVzet);
+        long dSpremljeno = KeyValueStore.GetLong(KljucZadnjeg, -1L);
+        _zadnjiNepoznat = dSpremljeno < 0L;
+        _zadnjiPocetakPolje = dSpremljeno < 0L ? DateTime.MinValue : new DateTime(dSpremljeno);
     }
 
     private void WriteAction(DateTime pKad, int pId, string pOpis)
@@ -213,8 +213,8 @@ internal sealed class PlayoutChannel
     public (TimeSpan DoSljedeceg, int UBufferu, int BrojId) GetWaitInfo(double pSatiBuffer)
     {
         var dLista = _trenutnaLista;
-        var dDs = FileCache.Instance;
-        if (dLista == null || dLista.Stavke.Count == 0 || dDs == null) return (TimeSpan.Zero, 0, 0);
+        var dDatoteke = FileCache.Instance;
+        if (dLista == null || dLista.Stavke.Count == 0 || dDatoteke == null) return (TimeSpan.Zero, 0, 0);
 
         var dSada = ClockSync.Sada;
         var dKraj = dSada.AddHours(pSatiBuffer);
@@ -223,8 +223,8 @@ internal sealed class PlayoutChannel
         var dPrvi = Math.Max(0, dIndeksPrvi);
         var dUBufferu = dLista.Stavke.Skip(dPrvi)
             .Where(x => x.Pocetak <= dKraj).ToList();
-        var dBroj = dUBufferu.Count(x => dDs.Contains(x.FileId));
-        var dIduci = dUBufferu.FirstOrDefault(x => !dDs.Contains(x.FileId));
+        var dBroj = dUBufferu.Count(x => dDatoteke.Contains(x.FileId));
+        var dIduci = dUBufferu.FirstOrDefault(x => !dDatoteke.Contains(x.FileId));
         // An uncached item that has already started gives zero. With all cached, the wait runs to
         // the earlier of last item start plus 5 minutes and the window end; e.g. now 10:00, 2 h
         // buffer, last item 11:00 gives 65 minutes.
@@ -243,11 +243,11 @@ internal sealed class PlayoutChannel
     /// </summary>
     private static string DescribeBuffer(PlaylistStore.PlaylistFile pLista, DateTime pSada)
     {
-        var dDs = FileCache.Instance;
-        if (dDs == null) return Messages.L();
-        var dUBufferu = pLista.Stavke.Where(x => x.Pocetak > pSada.AddSeconds(-2)
+        var dDatoteke = FileCache.Instance;
+        if (dDatoteke == null) return Messages.L();
+        var dUBufferu = pLista.Stavke.Where(x => x.Pocetak > pSada.AddSeconds(-GapSek)
                                                  && x.Pocetak <= pSada.AddMinutes(30)).ToList();
-        var dBroj = dUBufferu.Count(x => dDs.Contains(x.FileId));
+        var dBroj = dUBufferu.Count(x => dDatoteke.Contains(x.FileId));
         return Messages.eQ() + dBroj + Messages.dY() + dUBufferu.Count + Messages.eq();
     }
 
@@ -330,7 +330,7 @@ internal sealed class PlayoutChannel
     {
         PlaylistStore.PlaylistFile? dTrenutnaLista = null;
         // Write time of the loaded list; a difference triggers a reload.
-        DateTime? dTrenutnoZ = default;
+        DateTime? dUcitanoVrijemeZapisa = default;
         // Slot opened ahead for dHotStavka; owned by the loop until handed to PlayItem or
         // released.
         PlaybackSlot? dHotVec = null;
@@ -353,23 +353,23 @@ internal sealed class PlayoutChannel
                     _pustenPocetak = DateTime.MinValue;
                     _nastavakPokusan = DateTime.MinValue;
                     _cekanjeNastavka = 0;
-                    dTrenutnoZ = default;
+                    dUcitanoVrijemeZapisa = default;
                     dTrenutnaLista = null;
                     _trenutnaLista = null;
                     BrojStavki = 0;
                 }
                 var dKanalS = ArchiveCatalog.ChannelLabel(_kanal);
-                var dZ = PlaylistStore.GetLastWriteTime(_tip, dKanalS);
+                var dVrijemeZapisa = PlaylistStore.GetLastWriteTime(_tip, dKanalS);
                 // Also reloads when a list file exists but nothing is loaded yet, e.g. after a
                 // channel switch reset the list.
-                if (dZ != dTrenutnoZ || (dTrenutnaLista == null && dZ != null))
+                if (dVrijemeZapisa != dUcitanoVrijemeZapisa || (dTrenutnaLista == null && dVrijemeZapisa != null))
                 {
                     // The preloaded item belongs to the old list, whose objects the
                     // ReferenceEquals check would no longer match.
                     if (dHotVec != null) { MediaPlayer.Release(dHotVec); dHotVec = null; dHotStavka = null; }
                     dTrenutnaLista = PlaylistStore.LoadPlaylist(_tip, dKanalS);
                     _trenutnaLista = dTrenutnaLista;
-                    dTrenutnoZ = dZ;
+                    dUcitanoVrijemeZapisa = dVrijemeZapisa;
                     BrojStavki = dTrenutnaLista?.Stavke.Count ?? 0;
                     ListaOd = dTrenutnaLista is { Stavke.Count: > 0 } ? dTrenutnaLista.Stavke[0].Pocetak : (DateTime?)null;
                     ListaDo = dTrenutnaLista is { Stavke.Count: > 0 } ? dTrenutnaLista.Stavke[^1].Pocetak : (DateTime?)null;
@@ -413,7 +413,7 @@ internal sealed class PlayoutChannel
                 {
                     if (_tip == 1 && ValidityWindow.ValidUntil == null)
                     {
-                        if (_cekanjeNastavka++ < PokusajANastavakVazidoLimit)
+                        if (_cekanjeNastavka++ < CekanjeNastavkaLimit)
                         {
                             Status = Messages.eY();
                             Sleep(pToken, 1000);
@@ -511,10 +511,10 @@ internal sealed class PlayoutChannel
                 // sleeps 30 ms, 1 s left sleeps 100 ms.
                 while (!pToken.IsCancellationRequested && ClockSync.Sada < dSlj.Pocetak)
                 {
-                    var dZN = PlaylistStore.GetLastWriteTime(_tip, dKanalS);
+                    var dNovoVrijemeZapisa = PlaylistStore.GetLastWriteTime(_tip, dKanalS);
                     // A list rewrite or channel change abandons the wait; the next round reloads
                     // and releases the preloaded slot.
-                    if (dZN != dZ || ArchiveCatalog.ResolveMusicChannel(_tip) != _kanal) { dKanalIzmijenjen = true; break; }
+                    if (dNovoVrijemeZapisa != dVrijemeZapisa || ArchiveCatalog.ResolveMusicChannel(_tip) != _kanal) { dKanalIzmijenjen = true; break; }
                     var dMs = (dSlj.Pocetak - ClockSync.Sada).TotalMilliseconds;
                     Sleep(pToken, (int)Math.Clamp(dMs / 2, 5, 100));
                 }
@@ -541,7 +541,7 @@ internal sealed class PlayoutChannel
     }
 
     /// <summary>Broj krugova nastavka koji se čekaju dok <c>ValidityWindow.ValidUntil</c> nije postavljen.</summary>
-    private const int PokusajANastavakVazidoLimit = 15;
+    private const int CekanjeNastavkaLimit = 15;
 
     /// <summary>
     /// Starts an already-running item part-way through. It is marked as attempted first, when

@@ -15,14 +15,14 @@ namespace Alarms
     /// </summary>
     public static class StatusReport
     {
-        public static void SaveStats(DateTime izmJedanut, DateTime? najstarijeIzmjDvije, DateTime? najnovijeIzmjDvije, int brojVezaJedana, int brojVezaDvije)
+        public static void SaveStats(DateTime izmijenjeno, DateTime? prviPocetak, DateTime? zadnjiPocetak, int brojStavki1, int brojStavki2)
         {
-            KeyValueStore.SetLong(ha.Messages.Dq(), izmJedanut.Ticks);
+            KeyValueStore.SetLong(ha.Messages.Dq(), izmijenjeno.Ticks);
             // A null date is stored as 0, which BuildStatusText reads as missing.
-            KeyValueStore.SetLong(ha.Messages.DR(), najstarijeIzmjDvije?.Ticks ?? 0);
-            KeyValueStore.SetLong(ha.Messages.Dr(), najnovijeIzmjDvije?.Ticks ?? 0);
-            KeyValueStore.SetLong(ha.Messages.DS(), brojVezaJedana);
-            KeyValueStore.SetLong(ha.Messages.Ds(), brojVezaDvije);
+            KeyValueStore.SetLong(ha.Messages.DR(), prviPocetak?.Ticks ?? 0);
+            KeyValueStore.SetLong(ha.Messages.Dr(), zadnjiPocetak?.Ticks ?? 0);
+            KeyValueStore.SetLong(ha.Messages.DS(), brojStavki1);
+            KeyValueStore.SetLong(ha.Messages.Ds(), brojStavki2);
         }
 
         /// <summary>
@@ -60,17 +60,17 @@ namespace Alarms
             if (izm == 0 && TryRebuildFromPlaylists()) izm = KeyValueStore.GetLong(ha.Messages.Dq(), 0L);
             if (izm == 0) return ha.Messages.DT();
 
-            var vrijDvije = new DateTime(izm);
-            var proteklo = DateTime.Now - vrijDvije;
+            var izmijenjeno = new DateTime(izm);
+            var proteklo = DateTime.Now - izmijenjeno;
             // Example: 95 minutes elapsed takes the hours branch, giving (int)TotalHours 1 and
             // Minutes 35. Anything under a minute gets a fixed text, and a day or more shows whole
             // days only.
             var protekloTekst = proteklo.TotalMinutes < 1 ? ha.Messages.Dv() : proteklo.TotalHours < 1 ? $"{ha.Messages.Dt()}{(int)proteklo.TotalMinutes}{ha.Messages.DV()}" : proteklo.TotalDays < 1 ? $"{ha.Messages.Dt()}{(int)proteklo.TotalHours}{ha.Messages.Du()}{proteklo.Minutes}{ha.Messages.DV()}" : $"{ha.Messages.Dt()}{(int)proteklo.TotalDays}{ha.Messages.DU()}";
-            var majuni = KeyValueStore.GetLong(ha.Messages.DR(), 0L);
+            var prvi = KeyValueStore.GetLong(ha.Messages.DR(), 0L);
             var zadnji = KeyValueStore.GetLong(ha.Messages.Dr(), 0L);
             // The first–last range appears only when both stored ticks are above zero.
-            var veze = majuni > 0 && zadnji > 0 ? $"{ha.Messages.DW()}{new DateTime(majuni).ToString(ha.Messages.bZ())}{ha.Messages.Dw()}{new DateTime(zadnji).ToString(ha.Messages.bZ())}" : ha.Messages.L();
-            return $"{ha.Messages.DX()}{vrijDvije.ToString(ha.Messages.Dx())}{ha.Messages.o()}{protekloTekst}{ha.Messages.Q()}{veze}{ha.Messages.M()}{ha.Messages.DY()}{KeyValueStore.GetLong(ha.Messages.DS(), 0L)}{ha.Messages.Dy()}{KeyValueStore.GetLong(ha.Messages.Ds(), 0L)}";
+            var raspon = prvi > 0 && zadnji > 0 ? $"{ha.Messages.DW()}{new DateTime(prvi).ToString(ha.Messages.bZ())}{ha.Messages.Dw()}{new DateTime(zadnji).ToString(ha.Messages.bZ())}" : ha.Messages.L();
+            return $"{ha.Messages.DX()}{izmijenjeno.ToString(ha.Messages.Dx())}{ha.Messages.o()}{protekloTekst}{ha.Messages.Q()}{raspon}{ha.Messages.M()}{ha.Messages.DY()}{KeyValueStore.GetLong(ha.Messages.DS(), 0L)}{ha.Messages.Dy()}{KeyValueStore.GetLong(ha.Messages.Ds(), 0L)}";
         }
     }
 }

@@ -124,11 +124,11 @@ namespace Alarms
         /// Replaces the whole in-memory map from a JSON object of string pairs. Application.Start
         /// passes the program folder here.
         /// </summary>
-        public static void Load (string dataFolder)
+        public static void Load (string folder)
         {
             lock (_brava)
             {
-                _putanja = Path.Combine (dataFolder, Messages.dl());
+                _putanja = Path.Combine (folder, Messages.dl());
                 try
                 {
                     // A missing file keeps the current map, and a JSON null becomes an empty map.
@@ -219,11 +219,11 @@ namespace Alarms
         public static ScheduleEntry ? GetById (int id) => GetAll().FirstOrDefault (s => s.Id == id);
 
         // Vraća true ako se lista promijenila
-        internal static bool Apply (List < Aria.Player.KanalSemaDC > r)
+        internal static bool Apply (List < Aria.Player.KanalSemaDC > seme)
         {
             // Only entries with m_status 1 are kept, ordered by m_redoslijed. Null texts become
             // Messages.L(), and null period lists become empty lists.
-            var nove = r.Where (s => s.m_status == 1).OrderBy (s => s.m_redoslijed)
+            var nove = seme.Where (s => s.m_status == 1).OrderBy (s => s.m_redoslijed)
                 .Select (s => new ScheduleEntry
                 {
                     Id = s.m_semaId, Naziv = s.m_naziv ?? Messages.L(), Opis = s.m_opis ?? Messages.L(),
@@ -248,8 +248,8 @@ namespace Alarms
         /// Splits minutes into hours and minutes, so 810 gives 13 and 30, each formatted with
         /// Messages.bQ().
         /// </summary>
-        internal static string FormatMinutes (int r) => (r / 60).ToString (Messages.bQ()) + Messages.bq() + (r % 60).ToString (Messages.bQ());
-        private static string Serialize (List < ScheduleEntry > r) => string.Join (Messages.M(), r.Select (s => $"{s.Id}{Messages.l()}{Sanitize (s.Naziv)}{Messages.l()}{Sanitize (s.Opis)}{Messages.l()}" + string.Join (Messages.bh(), s.Periodi.Select (p => $"{p.Day}{Messages.DP()}{p.OdMin}{Messages.DP()}{p.DoMin}{Messages.DP()}{p.KanalId}"))));
+        internal static string FormatMinutes (int minute) => (minute / 60).ToString (Messages.bQ()) + Messages.bq() + (minute % 60).ToString (Messages.bQ());
+        private static string Serialize (List < ScheduleEntry > lista) => string.Join (Messages.M(), lista.Select (s => $"{s.Id}{Messages.l()}{Sanitize (s.Naziv)}{Messages.l()}{Sanitize (s.Opis)}{Messages.l()}" + string.Join (Messages.bh(), s.Periodi.Select (p => $"{p.Day}{Messages.DP()}{p.OdMin}{Messages.DP()}{p.DoMin}{Messages.DP()}{p.KanalId}"))));
         private static List < ScheduleEntry > LoadSaved ()
         {
             var r = new List < ScheduleEntry >();
@@ -289,12 +289,12 @@ namespace Alarms
         }
 
         // 1 = ponedjeljak ... 7 = nedjelja
-        public static int GetDayOfWeek (DateTime da) => ((int)da.DayOfWeek + 6) % 7 + 1;
-        public static int GetChannelAt (ScheduleEntry s, DateTime da)
+        public static int GetDayOfWeek (DateTime vrijeme) => ((int)vrijeme.DayOfWeek + 6) % 7 + 1;
+        public static int GetChannelAt (ScheduleEntry s, DateTime vrijeme)
         {
             // Computes the weekday and minute of day. For example, Sunday 13:30 gives dan 7 ((0 +
             // 6) % 7 + 1) and min 810.
-            int dan = GetDayOfWeek (da), min = da.Hour * 60 + da.Minute;
+            int dan = GetDayOfWeek (vrijeme), min = vrijeme.Hour * 60 + vrijeme.Minute;
             // When periods overlap, the first one covering that minute wins; 0 means no period
             // covers it.
             return s.Periodi.FirstOrDefault (p => p.Day == dan && p.OdMin <= min && min < p.DoMin)?.KanalId ?? 0;
@@ -308,8 +308,8 @@ namespace Alarms
             for (int d = 0; d <= 7; d++)
             {
                 var dan = pocetak.AddDays (d);
-                int da = GetDayOfWeek (dan);
-                foreach (var p in s.Periodi.Where (p => p.Day == da))
+                int danSedmice = GetDayOfWeek (dan);
+                foreach (var p in s.Periodi.Where (p => p.Day == danSedmice))
                     foreach (int gr in new [] { p.OdMin, p.DoMin })
                     {
                         // A DoMin of 1440 lands on the next midnight.
@@ -323,16 +323,16 @@ namespace Alarms
             // With no periods at all, the next change is a week away.
             return best ?? x.AddDays (7);
         }
-        public static List < (int KanalId, DateTime Od, DateTime Do) > GetSegments (ScheduleEntry s, DateTime od, DateTime proest, int zadaniKanal)
+        public static List < (int KanalId, DateTime Od, DateTime Do) > GetSegments (ScheduleEntry s, DateTime od, DateTime kraj, int zadaniKanal)
         {
             var r = new List < (int, DateTime, DateTime) >();
             var x = od;
             // Capped at 500 steps, so a very long range with many boundaries is cut short before
-            // proest.
-            for (int i = 0; x < proest && i < 500; i++)
+            // kraj.
+            for (int i = 0; x < kraj && i < 500; i++)
             {
                 var sled = GetNextChange (s, x);
-                if (sled > proest) sled = proest;
+                if (sled > kraj) sled = kraj;
                 int kid = GetChannelAt (s, x);
                 // Time not covered by any period plays zadaniKanal.
                 if (kid == 0) kid = zadaniKanal;

@@ -321,7 +321,7 @@ public abstract class DeviceHostBase : IPlatform
         {
             PlayerSettings konfig =
                 GetSettings();
-            DateTime konfigMs =
+            DateTime postavkaVrijeme =
                 ParentalLock.ReadTimestamp(Messages.Ci());
             DateTime konfigVrijeme =
                 _konfigVrijeme ==
@@ -330,7 +330,7 @@ public abstract class DeviceHostBase : IPlatform
                     DateTime.MinValue :
                     _konfigVrijeme
                         .ToLocalTime();
-            return konfigMs >
+            return postavkaVrijeme >
                 konfigVrijeme ?
                 ParentalLock.ReadSetting(
                     Messages
