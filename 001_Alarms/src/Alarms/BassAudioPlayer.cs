@@ -618,7 +618,7 @@ internal sealed class BassAudioPlayer
 
             // Volume is clamped to 0–100 and saved as the music level that ducking and
             // RestoreMusic use.
-            _muzikaVolPct = Math.Clamp(jacina, 0, MaxPonavljanja);
+            _muzikaVolPct = Math.Clamp(jacina, 0, 100);
             return StartChannel(slot.Handle, jacina, fadeMs, slot.Opis, out greska);
         }
     }
@@ -654,7 +654,7 @@ internal sealed class BassAudioPlayer
             _pripremljeni.Remove(handle);
 
             Bass.ChannelSetAttribute(handle, ChannelAttribute.Volume, 0f);
-            Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, Math.Clamp(jacina, 0, MaxPonavljanja) / 100f, 1000);
+            Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, Math.Clamp(jacina, 0, 100) / 100f, 1000);
 
             // If Play fails because output was stopped, TryStartAndPlay restarts the output and
             // retries once. Any other failure frees the channel. Device errors trigger Recover;
@@ -776,8 +776,8 @@ internal sealed class BassAudioPlayer
         // and 250% becomes 100%.
         ponavljanja = Math.Clamp(ponavljanja, 1, MaxDozvoljenoPonavljanja);
         brojPonavljanja = ponavljanja;
-        jacina = Math.Clamp(jacina, 0, MaxPonavljanja);
-        muzikaPct = Math.Clamp(muzikaPct, 0, MaxPonavljanja);
+        jacina = Math.Clamp(jacina, 0, 100);
+        muzikaPct = Math.Clamp(muzikaPct, 0, 100);
         naziv = string.IsNullOrWhiteSpace(naziv) ? "bez naziva" : naziv.Trim();
 
         // Prvo ponavljanje dekoduje se odmah, da se greška vrati pozivaocu.
@@ -908,9 +908,8 @@ internal sealed class BassAudioPlayer
                     slot.Pusten = true;
                     _pripremljeni.Remove(handle);
                     Bass.ChannelSetAttribute(handle, ChannelAttribute.Volume, 0f);
-                    // The announcement fades in from 0 to its volume over 100 ms (the
-                    // MaxPonavljanja value).
-                    Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, jacina / 100f, MaxPonavljanja);
+                    // The announcement fades in from 0 to its volume over 100 ms.
+                    Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, jacina / 100f, 100);
                     if (!Bass.ChannelPlay(handle) && !TryStartAndPlay(handle))
                     {
                         Errors err = Bass.LastError;
@@ -1030,7 +1029,7 @@ internal sealed class BassAudioPlayer
                 return false;
             }
 
-            _muzikaVolPct = Math.Clamp(jacina, 0, MaxPonavljanja);
+            _muzikaVolPct = Math.Clamp(jacina, 0, 100);
             return StartChannel(handle, jacina, fadeMs, opis, out greska);
         }
     }
@@ -1113,7 +1112,7 @@ internal sealed class BassAudioPlayer
         // Starting at volume 0 and sliding over fadeMs gives a fade-in. Example: jacina 80 and
         // fadeMs 1500 reach 0.8 after 1.5 s.
         Bass.ChannelSetAttribute(handle, ChannelAttribute.Volume, 0f);
-        Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, Math.Clamp(jacina, 0, MaxPonavljanja) / 100f, fadeMs);
+        Bass.ChannelSlideAttribute(handle, ChannelAttribute.Volume, Math.Clamp(jacina, 0, 100) / 100f, fadeMs);
 
         if (!Bass.ChannelPlay(handle) && !TryStartAndPlay(handle))
         {
@@ -1220,7 +1219,7 @@ internal sealed class BassAudioPlayer
     {
         // Clamps to 0–100 and stores it multiplied by 100, because BASS's global stream volume
         // runs from 0 to 10000. Example: 75 becomes 7500.
-        jacina = Math.Clamp(jacina, 0, MaxPonavljanja);
+        jacina = Math.Clamp(jacina, 0, 100);
         try
         {
             Bass.Configure(Configuration.GlobalStreamVolume, jacina * 100);
@@ -1283,7 +1282,7 @@ internal sealed class BassAudioPlayer
             // Cleanup and StartChannel run under the lock. _stream is set only after a successful
             // start, so a failed start never leaves a stream handle behind.
             Cleanup();
-            _muzikaVolPct = Math.Clamp(jacina, 0, MaxPonavljanja);
+            _muzikaVolPct = Math.Clamp(jacina, 0, 100);
             if (!StartChannel(handle, jacina, fadeMs, opis, out greska)) return false;
             _stream = handle;
             return true;
@@ -1374,7 +1373,7 @@ internal sealed class BassAudioPlayer
     }
 
     /// <summary>Pozicija i trajanje tekućeg zvuka u sekundama; za stream (0, 0).</summary>
-    public (double poslov, double duljina) GetProgress()
+    public (double pozicija, double duljina) GetProgress()
     {
         lock (_lock)
         {
