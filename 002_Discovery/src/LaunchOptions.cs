@@ -13,19 +13,19 @@ internal sealed class LaunchOptions
 
     public static LaunchOptions ParseArgs(string[] argv)
     {
-        var k = new LaunchOptions { Folder = AppContext.BaseDirectory };
+        var opcije = new LaunchOptions { Folder = AppContext.BaseDirectory };
         foreach (string s in argv)
         {
             int r = s.IndexOf('=');
             if (!s.StartsWith("--") || r < 0) continue;
             string kljuc = s[2..r].ToLowerInvariant();
             string vr = s[(r + 1)..].Trim().Trim('"');
-            if (kljuc == "folder") k.Folder = vr;
-            else if (kljuc == "port" && int.TryParse(vr, out int p) && p > 0 && p < 65536) k.Port = p;
-            else if (kljuc == "snapshot") k.Snimak = vr;
+            if (kljuc == "folder") opcije.Folder = vr;
+            else if (kljuc == "port" && int.TryParse(vr, out int p) && p > 0 && p < 65536) opcije.Port = p;
+            else if (kljuc == "snapshot") opcije.Snimak = vr;
         }
-        if (k.Port == 0) k.Port = ReadConfiguredPort(k.Folder);
-        return k;
+        if (opcije.Port == 0) opcije.Port = ReadConfiguredPort(opcije.Folder);
+        return opcije;
     }
 
     private static int ReadConfiguredPort(string folder)

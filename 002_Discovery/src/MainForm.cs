@@ -109,13 +109,13 @@ internal sealed class MainForm : Form
     /// </summary>
     private string? _preuzmiAdresa;
 
-    public MainForm(LaunchOptions g)
+    public MainForm(LaunchOptions opcije)
     {
         // The two-second timeout is shorter than the three-second timer interval, so a hung server
         // counts as a failure before the next tick.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        _opcije = g;
-        _lokalnaAdresa = StringTable.GetString0() + g.Port + StringTable.GetString1();
+        _opcije = opcije;
+        _lokalnaAdresa = StringTable.GetString0() + opcije.Port + StringTable.GetString1();
         _adresa = _lokalnaAdresa;
 
         Text = StringTable.GetString2();
@@ -252,7 +252,7 @@ internal sealed class MainForm : Form
         _bezPromjeneIzbora = true;
         // SortirajListu always keeps this entry at index 0, and DodajNalaz rejects any found
         // server with the same Adresa string.
-        _lista.Items.Add(new Device { Adresa = _lokalnaAdresa, DisplayName = StringTable.GetString8() + g.Port + StringTable.GetString9() });
+        _lista.Items.Add(new Device { Adresa = _lokalnaAdresa, DisplayName = StringTable.GetString8() + opcije.Port + StringTable.GetString9() });
         _lista.SelectedIndex = 0;
         _bezPromjeneIzbora = false;
         // The handler is attached only after the initial selection, so setting index 0 can't
@@ -340,7 +340,7 @@ internal sealed class MainForm : Form
             // really adds the device, so duplicates and the local address don't count. Because
             // nadjeno is read and changed only inside posted actions, every update happens on the
             // UI thread.
-            Action<Device> najeden = delegate(Device u)
+            Action<Device> prijaviNalaz = delegate(Device u)
             {
                 OnIspisi(delegate{
                     if (DodajNalaz(u))
@@ -352,11 +352,11 @@ internal sealed class MainForm : Form
             };
             // The percentage uses integer division: 37 of 254 gives 3700 / 254 = 14. A total of 0
             // is treated as 1 to avoid dividing by zero.
-            Action<int, int> napredovanje = delegate(int u, int u1)
+            Action<int, int> napredovanje = delegate(int obradjeno, int ukupno)
             {
                 OnIspisi(delegate{
-                    int u2 = u * 100 / Math.Max(1, u1);
-                    _lblSken.Text = StringTable.GetString41() + u2 + StringTable.GetString42() + nadjeno;
+                    int posto = obradjeno * 100 / Math.Max(1, ukupno);
+                    _lblSken.Text = StringTable.GetString41() + posto + StringTable.GetString42() + nadjeno;
                 });
             };
             // This instance's port and port 8090 are scanned in the same run.
@@ -364,7 +364,7 @@ internal sealed class MainForm : Form
             [
                 _opcije.Port,
                 8090
-            ], najeden, napredovanje, otkazi);
+            ], prijaviNalaz, napredovanje, otkazi);
             // A cancelled scan that ends without throwing skips both the sort and the final
             // summary.
             if (!otkazi.IsCancellationRequested)
@@ -402,7 +402,7 @@ internal sealed class MainForm : Form
     /// <summary>
     /// Izvršava akciju na niti prozora, ako prozor još postoji.
     /// </summary>
-    private void OnIspisi(Action g)
+    private void OnIspisi(Action akcija)
     {
         // Posting needs a window handle, so the action is dropped before the handle exists or
         // after disposal.
@@ -415,7 +415,7 @@ internal sealed class MainForm : Form
             // BeginInvoke queues the action and returns without waiting, so scan callbacks never
             // block on the UI. If the handle disappears between the check and the call, the
             // InvalidOperationException is swallowed and the action is lost.
-            BeginInvoke(g);
+            BeginInvoke(akcija);
         }
         catch (InvalidOperationException)
         {
@@ -428,9 +428,9 @@ internal sealed class MainForm : Form
     {
         // Compares by the exact Adresa string in a linear pass; the cast holds because only Device
         // objects are ever added to the list.
-        foreach (object ja in _lista.Items)
+        foreach (object stavka in _lista.Items)
         {
-            if (((Device)ja).Adresa == nalaz.Adresa)
+            if (((Device)stavka).Adresa == nalaz.Adresa)
             {
                 return false;
             }
@@ -603,15 +603,15 @@ internal sealed class MainForm : Form
         }
     }
 
-    private void OnPostaviCekanje(string g, string? h)
+    private void OnPostaviCekanje(string poruka, string? tekstDugmeta)
     {
-        _lblPoruka.Text = g;
+        _lblPoruka.Text = poruka;
         // A null button text hides the button entirely; showing the panel always hides the
         // browser.
-        _btnAkcija.Visible = h != null;
-        if (h != null)
+        _btnAkcija.Visible = tekstDugmeta != null;
+        if (tekstDugmeta != null)
         {
-            _btnAkcija.Text = h;
+            _btnAkcija.Text = tekstDugmeta;
         }
         _web.Visible = false;
         _cekanje.Visible = true;
@@ -663,23 +663,23 @@ internal sealed class MainForm : Form
         _provjeraUToku = true;
         try
         {
-            bool g;
+            bool odgovara;
             try
             {
                 // ResponseHeadersRead completes as soon as the headers arrive, so the body is
                 // never downloaded; the response is disposed right after its status code is read.
                 using (HttpResponseMessage response = await _http.GetAsync(_adresa, HttpCompletionOption.ResponseHeadersRead))
                 {
-                    g = response.IsSuccessStatusCode;
+                    odgovara = response.IsSuccessStatusCode;
                 }
             }
             catch
             {
                 // Timeouts, refused connections and any other exception all count as a failed
                 // check.
-                g = false;
+                odgovara = false;
             }
-            if (g)
+            if (odgovara)
             {
                 _neuspjeha = 0;
                 // While the page is open, a success changes nothing, so the page isn't reloaded
@@ -757,8 +757,8 @@ internal sealed class MainForm : Form
             // Expects at least four integer fields (X, Y, width, height) plus an optional fifth
             // flag; a missing or unparsable field throws, and the catch leaves the centred
             // default.
-            string[] a = System.IO.File.ReadAllText(FajlProzora).Split(';');
-            Rectangle pravougaonik = new Rectangle(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]));
+            string[] polja = System.IO.File.ReadAllText(FajlProzora).Split(';');
+            Rectangle pravougaonik = new Rectangle(int.Parse(polja[0]), int.Parse(polja[1]), int.Parse(polja[2]), int.Parse(polja[3]));
             // The saved bounds are used only if they overlap the working area of a current screen,
             // so a window last placed on a disconnected monitor opens centred instead.
             if (System.Linq.Enumerable.Any(System.Windows.Forms.Screen.AllScreens, (System.Windows.Forms.Screen ekran) =>
@@ -770,7 +770,7 @@ internal sealed class MainForm : Form
                 Bounds = pravougaonik;
                 // The maximised state is set after Bounds, so the saved rectangle becomes the size
                 // the window restores to.
-                if (a.Length > 4 && a[4] == StringTable.GetString15())
+                if (polja.Length > 4 && polja[4] == StringTable.GetString15())
                 {
                     WindowState = FormWindowState.Maximized;
                 }
@@ -784,7 +784,7 @@ internal sealed class MainForm : Form
     /// <summary>
     /// Snima položaj prozora pri zatvaranju - ako prozor nije u normalnom stanju, snima dimenzije prije promjene.
     /// </summary>
-    private void PosaljiPodatkeFajla()
+    private void SacuvajPolozaj()
     {
         try
         {
@@ -805,7 +805,7 @@ internal sealed class MainForm : Form
     private void OnClosing(object? s, FormClosingEventArgs g)
     {
         // Saved during FormClosing, while the window still has its handle and valid bounds.
-        PosaljiPodatkeFajla();
+        SacuvajPolozaj();
     }
 
     private void OnFormClosed(object? s, FormClosedEventArgs g)

@@ -47,10 +47,10 @@ internal static class NetworkScanner
                 int prefiks = Math.Min(Math.Max(addr.IPv4Mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1')), 24), 30);
                 uint maska = prefiks == 0 ? 0u : (uint)(-1 << (32 - prefiks));
                 uint mreža = meni & maska;
-                uint svibanj = mreža | ~maska;
+                uint broadcast = mreža | ~maska;
 
                 // The bounds leave out the network and broadcast addresses.
-                for (uint h = mreža + 1; h < svibanj && prostor.Count < 2048; h++)
+                for (uint h = mreža + 1; h < broadcast && prostor.Count < 2048; h++)
                     prostor.Add(h);
             }
         }
@@ -84,16 +84,14 @@ internal static class NetworkScanner
             // and the slots.
             try { await brana.WaitAsync(CancelToken).ConfigureAwait(false); }
             catch (OperationCanceledException) { await Task.WhenAll(zadaci).ConfigureAwait(false); throw; }
-            var t = ip;
-            var port = p;
             zadaci.Add(Task.Run(async () =>
             {
                 // Any failure, including timeouts and refused connections, just means no device at
                 // that address and port.
                 try
                 {
-                    var pak = await FetchDeviceAsync(Client, t, port, CancelToken).ConfigureAwait(false);
-                    if (pak != null) nalaz(pak);
+                    var uredjaj = await FetchDeviceAsync(Client, ip, p, CancelToken).ConfigureAwait(false);
+                    if (uredjaj != null) nalaz(uredjaj);
                 }
                 catch { }
                 finally
@@ -132,8 +130,8 @@ internal static class NetworkScanner
             // Replies longer than 200,000 characters are dropped before parsing.
             if (tekst.Length > 200_000) return null;
 
-            using var pak = JsonDocument.Parse(tekst);
-            var glava = pak.RootElement;
+            using var dokument = JsonDocument.Parse(tekst);
+            var glava = dokument.RootElement;
             // The reply must be an object holding an object "system" and a "device" member of any
             // kind; anything else is ignored.
             if (glava.ValueKind != JsonValueKind.Object
