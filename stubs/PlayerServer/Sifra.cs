@@ -1,5 +1,5 @@
 // Stands in for the Player CMS server: encrypts the audio files the way the player's Cipher
-// (001_Alarms/src/Alarms/A.cs) decrypts them, and gives the MD5 the player's
+// (001_Alarms/src/Alarms/FileCache.cs) decrypts them, and gives the MD5 the player's
 // PlayerClient.ComputeHash computes over the received (encrypted) bytes.
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace PlayerServer
 {
     static class Sifra
     {
-        /// <summary>Lozinka i so kao u Cipher (CryptPassword i KeySalt u A.cs).</summary>
+        /// <summary>Lozinka i so kao u Cipher (CryptPassword i KeySalt u FileCache.cs).</summary>
         const string CryptPassword = "CRYPT_PASSWORD_PLACEHOLDER";
         static readonly byte[] KeySalt = Encoding.ASCII.GetBytes("KEY_SALT_HERE");
 
