@@ -28,65 +28,63 @@ namespace Alarms
         public static string Adresa { get; private set; }
 
         /// <summary>Pokrece server; ako ne moze slusati, pokusava ponovo svakih 5 s, najvise 12 puta.</summary>
-        public static void StartServer(int r)
+        public static void StartServer(int port)
         {
-            int s = r;
             if (_listener != null)
             {
                 return;
             }
-            int t = Interlocked.Increment(ref _pokusaj);
-            if (TryStart(s))
+            int pokusaj = Interlocked.Increment(ref _pokusaj);
+            if (TryStart(port))
             {
                 return;
             }
             _ = Task.Run(async delegate
             {
-                for (int attempt = 0; attempt < 12 && t == _pokusaj && _listener == null; attempt++)
+                for (int attempt = 0; attempt < 12 && pokusaj == _pokusaj && _listener == null; attempt++)
                 {
                     await Task.Delay(5000);
-                    if (t == _pokusaj && _listener == null && TryStart(s))
+                    if (pokusaj == _pokusaj && _listener == null && TryStart(port))
                         break;
                 }
             });
         }
 
-        private static bool TryStart(int r)
+        private static bool TryStart(int port)
         {
-            string[] array = new string[2]
+            string[] prefiksi = new string[2]
             {
-                (!OperatingSystem.IsWindows()) ? $"{Messages.FS()}{r}{Messages.az()}" : $"{Messages.Fs()}{r}{Messages.az()}",
-                $"{Messages.FT()}{r}{Messages.az()}"
+                (!OperatingSystem.IsWindows()) ? $"{Messages.FS()}{port}{Messages.az()}" : $"{Messages.Fs()}{port}{Messages.az()}",
+                $"{Messages.FT()}{port}{Messages.az()}"
             };
-            string[] array2 = array;
-            foreach (string text in array2)
+            foreach (string prefiks in prefiksi)
             {
                 try
                 {
                     HttpListener httpListener = new HttpListener
                     {
-                        Prefixes = { text }
+                        Prefixes = { prefiks }
                     };
                     httpListener.Start();
                     _listener = httpListener;
-                    Adresa = text.Replace(Messages.Ft(), Messages.FU()).Replace(Messages.bd(), Messages.FU());
+                    Adresa = prefiks.Replace(Messages.Ft(), Messages.FU()).Replace(Messages.bd(), Messages.FU());
                 }
                 catch (Exception ex)
                 {
-                    Log.LogThrottled(Messages.Fu() + text, Messages.FV() + text + Messages.p() + ex.Message, null);
+                    Log.LogThrottled(Messages.Fu() + prefiks, Messages.FV() + prefiks + Messages.p() + ex.Message, null);
                     continue;
                 }
                 break;
             }
             if (_listener == null)
             {
-                Log.LogThrottled(Messages.Fv(), Messages.FW() + r + Messages.Fw(), null);
+                Log.LogThrottled(Messages.Fv(), Messages.FW() + port + Messages.Fw(), null);
                 return false;
             }
             Log.FlushRepeats(Messages.Fv());
             Log.LogInfo(Messages.FX() + Adresa);
-            HttpListener s = _listener;
-            _ = Task.Run(() => ListenAsync(s));
+            HttpListener listener = _listener;
+            _ = Task.Run(() => ListenAsync(listener));
             return true;
         }
 
@@ -137,13 +135,13 @@ namespace Alarms
             }
         }
 
-        private static async Task ListenAsync(HttpListener r)
+        private static async Task ListenAsync(HttpListener listener)
         {
-            while (r == _listener && r.IsListening)
+            while (listener == _listener && listener.IsListening)
             {
                 try
                 {
-                    HttpListenerContext ctx = await r.GetContextAsync();
+                    HttpListenerContext ctx = await listener.GetContextAsync();
                     _ = Task.Run(delegate
                     {
                         HandleRequest(ctx);
@@ -175,106 +173,106 @@ namespace Alarms
             }
         }
 
-        private static void HandleRequest(HttpListenerContext r)
+        private static void HandleRequest(HttpListenerContext ctx)
         {
             try
             {
-                string s = r.Request.Url?.AbsolutePath ?? Messages.az();
-                string t = r.Request.HttpMethod;
-                if (t == Messages.FZ() && (s == Messages.az() || s == Messages.Fz()))
+                string putanja = ctx.Request.Url?.AbsolutePath ?? Messages.az();
+                string metoda = ctx.Request.HttpMethod;
+                if (metoda == Messages.FZ() && (putanja == Messages.az() || putanja == Messages.Fz()))
                 {
-                    Respond(r, 200, Messages.fA(), Messages.fa());
+                    Respond(ctx, 200, Messages.fA(), Messages.fa());
                 }
-                else if (t == Messages.FZ() && s == Messages.fB())
+                else if (metoda == Messages.FZ() && putanja == Messages.fB())
                 {
-                    Respond(r, 200, Messages.fb(), Log.ReadTail(300));
+                    Respond(ctx, 200, Messages.fb(), Log.ReadTail(300));
                 }
-                else if (t == Messages.FZ() && s == Messages.fC())
+                else if (metoda == Messages.FZ() && putanja == Messages.fC())
                 {
-                    Respond(r, 200, Messages.fb(), ReadHelp());
+                    Respond(ctx, 200, Messages.fb(), ReadHelp());
                 }
-                else if (t == Messages.FZ() && s == Messages.fc())
+                else if (metoda == Messages.FZ() && putanja == Messages.fc())
                 {
-                    Respond(r, 200, Messages.fD(), JsonSerializer.Serialize(BuildState()));
+                    Respond(ctx, 200, Messages.fD(), JsonSerializer.Serialize(BuildState()));
                 }
-                else if (t == Messages.fd() && s.StartsWith(Messages.fE()))
+                else if (metoda == Messages.fd() && putanja.StartsWith(Messages.fE()))
                 {
-                    using StreamReader streamReader = new StreamReader(r.Request.InputStream, Encoding.UTF8);
+                    using StreamReader streamReader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
                     JsonElement root = JsonDocument.Parse(streamReader.ReadToEnd()).RootElement;
-                    if (s == Messages.fe())
+                    if (putanja == Messages.fe())
                     {
                         if (!ParentalLock.ApplyLockState(Messages.Ci(), (root.GetProperty(Messages.fK()).GetString() ?? Messages.L()), Messages.fk()))
                         {
-                            Forbidden(r);
+                            Forbidden(ctx);
                             return;
                         }
                     }
-                    else if (s == Messages.fF())
+                    else if (putanja == Messages.fF())
                     {
                         int id = root.GetProperty(Messages.fL()).GetInt32();
                         if (!ChannelManager.GetVisibleChannels().Any((Channel k) => k.Id == id))
                         {
-                            Respond(r, 400, Messages.fl(), Messages.fM());
+                            Respond(ctx, 400, Messages.fl(), Messages.fM());
                             return;
                         }
                         if (!ChannelManager.TrySelectChannelWithError(id, Messages.fk(), out string error))
                         {
                             if (error != null)
                             {
-                                Respond(r, 409, Messages.fb(), error);
+                                Respond(ctx, 409, Messages.fb(), error);
                                 return;
                             }
-                            Forbidden(r);
+                            Forbidden(ctx);
                             return;
                         }
                     }
-                    else if (s == Messages.fG())
+                    else if (putanja == Messages.fG())
                     {
-                        string text = (root.GetProperty(Messages.fm()).GetString() ?? Messages.L()).ToUpperInvariant();
-                        if (text != Messages.cI() && text != Messages.cN() && text != Messages.cs())
+                        string mod = (root.GetProperty(Messages.fm()).GetString() ?? Messages.L()).ToUpperInvariant();
+                        if (mod != Messages.cI() && mod != Messages.cN() && mod != Messages.cs())
                         {
-                            Respond(r, 400, Messages.fl(), Messages.fN());
+                            Respond(ctx, 400, Messages.fl(), Messages.fN());
                             return;
                         }
-                        if (!ParentalLock.ApplyLockState(Messages.CN(), text, Messages.fk()))
+                        if (!ParentalLock.ApplyLockState(Messages.CN(), mod, Messages.fk()))
                         {
-                            Forbidden(r);
-                            return;
-                        }
-                    }
-                    else if (s == Messages.fg())
-                    {
-                        bool flag = root.GetProperty(Messages.ep()).GetBoolean();
-                        if (!ParentalLock.ApplyLockState(Messages.CB(), flag ? Messages.CF() : Messages.q(), Messages.fk()))
-                        {
-                            Forbidden(r);
+                            Forbidden(ctx);
                             return;
                         }
                     }
-                    else if (s == Messages.fH())
+                    else if (putanja == Messages.fg())
                     {
-                        string text2 = root.GetProperty(Messages.fn()).GetString();
-                        Action action = ((text2 == Messages.fO()) ? PokreniPlejer : ((text2 != Messages.fo()) ? null : ZaustaviPlejer));
+                        bool svira = root.GetProperty(Messages.ep()).GetBoolean();
+                        if (!ParentalLock.ApplyLockState(Messages.CB(), svira ? Messages.CF() : Messages.q(), Messages.fk()))
+                        {
+                            Forbidden(ctx);
+                            return;
+                        }
+                    }
+                    else if (putanja == Messages.fH())
+                    {
+                        string akcija = root.GetProperty(Messages.fn()).GetString();
+                        Action action = ((akcija == Messages.fO()) ? PokreniPlejer : ((akcija != Messages.fo()) ? null : ZaustaviPlejer));
                         if (action == null)
                         {
-                            Respond(r, 400, Messages.fb(), Messages.fP());
+                            Respond(ctx, 400, Messages.fb(), Messages.fP());
                             return;
                         }
-                        Log.LogInfo(Messages.fp() + text2 + Messages.fQ());
+                        Log.LogInfo(Messages.fp() + akcija + Messages.fQ());
                         Application.IzvorKomande = Messages.fk();
                         action();
                     }
-                    else if (s == Messages.ff())
+                    else if (putanja == Messages.ff())
                     {
                         if (!SyncState.Radi)
                         {
-                            Respond(r, 409, Messages.fb(), Messages.fq());
+                            Respond(ctx, 409, Messages.fb(), Messages.fq());
                             return;
                         }
                         string text3 = ((!root.TryGetProperty(Messages.fK(), out var value)) ? Messages.L() : (value.GetString() ?? Messages.L()));
-                        int num = (root.TryGetProperty(Messages.fR(), out JsonElement value2) ? value2.GetInt32() : 1);
-                        int num2 = (root.TryGetProperty(Messages.fr(), out JsonElement value3) ? value3.GetInt32() : 100);
-                        int num3 = (root.TryGetProperty(Messages.en(), out JsonElement value4) ? value4.GetInt32() : 15);
+                        int ponavljanja = (root.TryGetProperty(Messages.fR(), out JsonElement ponavljanjaEl) ? ponavljanjaEl.GetInt32() : 1);
+                        int jacina = (root.TryGetProperty(Messages.fr(), out JsonElement jacinaEl) ? jacinaEl.GetInt32() : 100);
+                        int muzika = (root.TryGetProperty(Messages.en(), out JsonElement muzikaEl) ? muzikaEl.GetInt32() : 15);
                         byte[] array;
                         try
                         {
@@ -282,108 +280,108 @@ namespace Alarms
                         }
                         catch (Exception)
                         {
-                            Respond(r, 400, Messages.fb(), Messages.fs());
+                            Respond(ctx, 400, Messages.fb(), Messages.fs());
                             return;
                         }
                         bool flag2 = root.TryGetProperty(Messages.fT(), out var value5) && value5.ValueKind == JsonValueKind.True;
                         if (!flag2 && !NameCache.Validate(array, out string error2))
                         {
-                            Respond(r, 400, Messages.fb(), error2);
+                            Respond(ctx, 400, Messages.fb(), error2);
                             return;
                         }
-                        string text4 = ((!root.TryGetProperty(Messages.ft(), out var value6)) ? Messages.L() : (value6.GetString() ?? Messages.L()));
-                        if (text4 != Messages.L())
+                        string odVrijeme = ((!root.TryGetProperty(Messages.ft(), out var odEl)) ? Messages.L() : (odEl.GetString() ?? Messages.L()));
+                        if (odVrijeme != Messages.L())
                         {
-                            string text5 = ((!root.TryGetProperty(Messages.fU(), out var value7)) ? Messages.L() : (value7.GetString() ?? Messages.L()));
-                            bool flag3 = !root.TryGetProperty(Messages.fu(), out var value8) || value8.GetBoolean();
-                            if (!PlaybackScheduler.Schedule(array, text3, num2, num3, text4, text5, num, flag3, out string error3))
+                            string doVrijeme = ((!root.TryGetProperty(Messages.fU(), out var doEl)) ? Messages.L() : (doEl.GetString() ?? Messages.L()));
+                            bool dnevno = !root.TryGetProperty(Messages.fu(), out var dnevnoEl) || dnevnoEl.GetBoolean();
+                            if (!PlaybackScheduler.Schedule(array, text3, jacina, muzika, odVrijeme, doVrijeme, ponavljanja, dnevno, out string greskaZakazivanja))
                             {
-                                Respond(r, 400, Messages.fb(), error3 ?? Messages.fV());
+                                Respond(ctx, 400, Messages.fb(), greskaZakazivanja ?? Messages.fV());
                                 return;
                             }
                             NameCache.Save(array, text3);
-                            int num4 = Math.Clamp(num, 1, BassAudioPlayer.MaxDozvoljenoPonavljanja);
-                            bool flag4 = num4 < Math.Max(1, num);
-                            AuditLog.Append(Messages.fv(), null, $"{text3}{Messages.n()}{text4}{Messages.bN()}{text5}{Messages.fW()}{num4}{(flag3 ? Messages.fw() : Messages.L())}", Messages.fk(), true, null);
-                            Respond(r, 200, Messages.fD(), JsonSerializer.Serialize(new
+                            int puta = Math.Clamp(ponavljanja, 1, BassAudioPlayer.MaxDozvoljenoPonavljanja);
+                            bool putaOgraniceno = puta < Math.Max(1, ponavljanja);
+                            AuditLog.Append(Messages.fv(), null, $"{text3}{Messages.n()}{odVrijeme}{Messages.bN()}{doVrijeme}{Messages.fW()}{puta}{(dnevno ? Messages.fw() : Messages.L())}", Messages.fk(), true, null);
+                            Respond(ctx, 200, Messages.fD(), JsonSerializer.Serialize(new
                             {
                                 ok = true,
                                 zakazano = true,
-                                puta = num4,
-                                ograniceno = flag4,
-                                poruka = (flag4 ? (Messages.fX() + 100 + Messages.fx()) : null)
+                                puta = puta,
+                                ograniceno = putaOgraniceno,
+                                poruka = (putaOgraniceno ? (Messages.fX() + BassAudioPlayer.MaxDozvoljenoPonavljanja + Messages.fx()) : null)
                             }));
                             return;
                         }
-                        if (!BassAudioPlayer.Instance.PlaySeries(array, num, num2, num3, text3, out int num5, out string text6))
+                        if (!BassAudioPlayer.Instance.PlaySeries(array, ponavljanja, jacina, muzika, text3, out int brojPonavljanja, out string greskaSerije))
                         {
-                            Respond(r, 400, Messages.fb(), text6 ?? Messages.fY());
+                            Respond(ctx, 400, Messages.fb(), greskaSerije ?? Messages.fY());
                             return;
                         }
                         if (!flag2)
                         {
                             NameCache.Save(array, text3);
                         }
-                        bool flag5 = num5 < Math.Max(1, num);
-                        AuditLog.Append(Messages.fy(), null, $"{text3}{Messages.fW()}{num5}", Messages.fk(), true, null);
-                        Respond(r, 200, Messages.fD(), JsonSerializer.Serialize(new
+                        bool ponavljanjaOgranicena = brojPonavljanja < Math.Max(1, ponavljanja);
+                        AuditLog.Append(Messages.fy(), null, $"{text3}{Messages.fW()}{brojPonavljanja}", Messages.fk(), true, null);
+                        Respond(ctx, 200, Messages.fD(), JsonSerializer.Serialize(new
                         {
                             ok = true,
-                            ponavljanja = num5,
-                            ograniceno = flag5,
-                            poruka = (flag5 ? (Messages.fX() + 100 + Messages.fZ()) : null)
+                            ponavljanja = brojPonavljanja,
+                            ograniceno = ponavljanjaOgranicena,
+                            poruka = (ponavljanjaOgranicena ? (Messages.fX() + BassAudioPlayer.MaxDozvoljenoPonavljanja + Messages.fZ()) : null)
                         }));
                         return;
                     }
-                    else if (s == Messages.fI())
+                    else if (putanja == Messages.fI())
                     {
                         BassAudioPlayer.Instance.CancelSeries();
                     }
-                    else if (s == Messages.fJ())
+                    else if (putanja == Messages.fJ())
                     {
                         PlaybackScheduler.Clear();
                         AuditLog.Append(Messages.fz(), null, Messages.GA(), Messages.fk(), true, null);
                     }
-                    else if (s == Messages.fj())
+                    else if (putanja == Messages.fj())
                     {
                         AuditLog.Append(Messages.Ga(), null, Messages.GB(), Messages.fk(), true, null);
                         Log.LogInfo(Messages.Gb());
                         SyncService.Instance.WakeUp();
                     }
-                    else if (s == Messages.fi())
+                    else if (putanja == Messages.fi())
                     {
-                        string text7 = (root.GetProperty(Messages.GC()).GetString() ?? Messages.L()).Trim();
-                        if (text7.StartsWith(Messages.Gc()))
+                        string host = (root.GetProperty(Messages.GC()).GetString() ?? Messages.L()).Trim();
+                        if (host.StartsWith(Messages.Gc()))
                         {
-                            text7 = text7.Substring(7);
+                            host = host.Substring(7);
                         }
-                        text7 = text7.TrimEnd('/');
-                        if (text7 != Messages.L() && !Regex.IsMatch(text7, Messages.GD()))
+                        host = host.TrimEnd('/');
+                        if (host != Messages.L() && !Regex.IsMatch(host, Messages.GD()))
                         {
-                            Respond(r, 400, Messages.fb(), Messages.Gd());
+                            Respond(ctx, 400, Messages.fb(), Messages.Gd());
                             return;
                         }
-                        ParentalLock.ApplyLockState(Messages.Cj(), text7, Messages.fk());
+                        ParentalLock.ApplyLockState(Messages.Cj(), host, Messages.fk());
                     }
-                    else if (s == Messages.fh())
+                    else if (putanja == Messages.fh())
                     {
-                        int num6 = Math.Clamp(root.GetProperty(Messages.GE()).GetInt32(), 0, 100);
-                        if (!ParentalLock.ApplyLockState(Messages.CR(), num6.ToString(), Messages.fk()))
+                        int jacinaPosto = Math.Clamp(root.GetProperty(Messages.GE()).GetInt32(), 0, 100);
+                        if (!ParentalLock.ApplyLockState(Messages.CR(), jacinaPosto.ToString(), Messages.fk()))
                         {
-                            Forbidden(r);
+                            Forbidden(ctx);
                             return;
                         }
                     }
                     else
                     {
-                        Respond(r, 404, Messages.fl(), Messages.CW());
+                        Respond(ctx, 404, Messages.fl(), Messages.CW());
                         return;
                     }
-                    Respond(r, 200, Messages.fD(), Messages.Ge());
+                    Respond(ctx, 200, Messages.fD(), Messages.Ge());
                 }
                 else
                 {
-                    Respond(r, 404, Messages.fl(), Messages.CW());
+                    Respond(ctx, 404, Messages.fl(), Messages.CW());
                 }
             }
             catch (Exception ex)
@@ -391,7 +389,7 @@ namespace Alarms
                 Log.LogError(Messages.GF() + ex.Message);
                 try
                 {
-                    Respond(r, 500, Messages.fl(), ex.Message);
+                    Respond(ctx, 500, Messages.fl(), ex.Message);
                 }
                 catch
                 {
@@ -399,20 +397,20 @@ namespace Alarms
             }
         }
 
-        private static void Forbidden(HttpListenerContext r)
+        private static void Forbidden(HttpListenerContext ctx)
         {
-            Respond(r, 403, Messages.fb(), Messages.Gf());
+            Respond(ctx, 403, Messages.fb(), Messages.Gf());
         }
 
-        private static void Respond(HttpListenerContext r, int s, string t, string u)
+        private static void Respond(HttpListenerContext ctx, int status, string contentType, string tekst)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(u);
-            r.Response.StatusCode = s;
-            r.Response.ContentType = t;
-            r.Response.Headers[Messages.GG()] = Messages.Gg();
-            r.Response.ContentLength64 = bytes.Length;
-            r.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            r.Response.OutputStream.Close();
+            byte[] bytes = Encoding.UTF8.GetBytes(tekst);
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = contentType;
+            ctx.Response.Headers[Messages.GG()] = Messages.Gg();
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            ctx.Response.OutputStream.Close();
         }
 
         private static object BuildState()
@@ -596,14 +594,14 @@ namespace Alarms
             }
             DateTime sada = ClockSync.Sada;
             (int, DateTime)? rucnoUSemi = ChannelManager.RucnoUSemi;
-            List<(int, DateTime, DateTime)> list = Scheduler.GetSegments(aktivnaSema, sada, sada.AddDays(7.0), ChannelManager.Podrazumijevani);
+            List<(int, DateTime, DateTime)> segmenti = Scheduler.GetSegments(aktivnaSema, sada, sada.AddDays(7.0), ChannelManager.Podrazumijevani);
             string sljedeca = null;
             int sadaKanal = ChannelManager.Izabrani.Id;
-            (int kanal, DateTime vrijeme, DateTime kraj) promjena = list.FirstOrDefault(((int, DateTime, DateTime) d) => d.Item1 != sadaKanal && d.Item2 > sada);
+            (int kanal, DateTime vrijeme, DateTime kraj) promjena = segmenti.FirstOrDefault(((int, DateTime, DateTime) d) => d.Item1 != sadaKanal && d.Item2 > sada);
             if (promjena.kraj > DateTime.MinValue)
             {
-                string text = ChannelManager.GetAllChannels().FirstOrDefault((Channel k) => k.Id == promjena.kanal)?.Name ?? ((promjena.kanal == 0) ? Messages.GI() : promjena.kanal.ToString());
-                sljedeca = ((promjena.vrijeme.Date == sada.Date) ? promjena.vrijeme.ToString(Messages.bW()) : promjena.vrijeme.ToString(Messages.Gi())) + Messages.dN() + text;
+                string naziv = ChannelManager.GetAllChannels().FirstOrDefault((Channel k) => k.Id == promjena.kanal)?.Name ?? ((promjena.kanal == 0) ? Messages.GI() : promjena.kanal.ToString());
+                sljedeca = ((promjena.vrijeme.Date == sada.Date) ? promjena.vrijeme.ToString(Messages.bW()) : promjena.vrijeme.ToString(Messages.Gi())) + Messages.dN() + naziv;
             }
             return new
             {
@@ -617,21 +615,21 @@ namespace Alarms
         {
             if (BassAudioPlayer.Instance.StreamSvira)
             {
-                string text = BassAudioPlayer.Instance.GetStreamTitle();
-                if (!string.IsNullOrWhiteSpace(text))
+                string naslov = BassAudioPlayer.Instance.GetStreamTitle();
+                if (!string.IsNullOrWhiteSpace(naslov))
                 {
-                    return TrackNameCache.CleanTitle(text);
+                    return TrackNameCache.CleanTitle(naslov);
                 }
                 return null;
             }
             if (BassAudioPlayer.Instance.MuzikaSvira)
             {
-                int fileIndex = PlayoutChannel.Music.ZadnjiPustenId;
-                if (fileIndex <= 0)
+                int fileId = PlayoutChannel.Music.ZadnjiPustenId;
+                if (fileId <= 0)
                 {
                     return null;
                 }
-                return TrackNameCache.GetName(fileIndex) ?? $"{Messages.GJ()}{fileIndex}";
+                return TrackNameCache.GetName(fileId) ?? $"{Messages.GJ()}{fileId}";
             }
             return null;
         }
