@@ -755,12 +755,12 @@ namespace Alarms
 
         /// <summary>
         /// The locals hold what the previous pass saw, so channel and mode changes can be detected.
-        /// zadnjiSjeme starts at int.MinValue so that the first stored value never matches it.
+        /// zadnjiSpremljeni starts at int.MinValue so that the first stored value never matches it.
         /// </summary>
         static void Petlja(CancellationToken ct)
         {
             int zadnji = -1;         // -1: još ništa nije uveženo
-            int zadnjiSjeme = int.MinValue;
+            int zadnjiSpremljeni = int.MinValue;
             string zadnjiMod = null;
             DateTime sljedeciPokusaj = DateTime.MinValue;
             DateTime zastojOd = DateTime.MinValue;
@@ -775,7 +775,7 @@ namespace Alarms
                     // stream that is already playing.
                     bool promjena = izabrani.Id != zadnji || mod != zadnjiMod || _ponovoSpoji;
                     _ponovoSpoji = false;
-                    int sjeme = ParentalLock.ReadInt(Messages.CI(), 0);
+                    int spremljeni = ParentalLock.ReadInt(Messages.CI(), 0);
 
                     if (promjena)
                     {
@@ -785,7 +785,7 @@ namespace Alarms
                         // Audited only when the channel changed while the stored selection did
                         // not, meaning the schedule's timetable or an override expiry moved it.
                         // zadnji != -1 skips the first pass after start.
-                        if (sema != null && zadnji != -1 && izabrani.Id != zadnji && sjeme == zadnjiSjeme)
+                        if (sema != null && zadnji != -1 && izabrani.Id != zadnji && spremljeni == zadnjiSpremljeni)
                         {
                             DateTime doKad = Scheduler.GetNextChange(sema, ClockSync.Sada);
                             AuditLog.Append(Messages.cW(), ParentalLock.ResolveName(Messages.CI(), zadnji.ToString()), ParentalLock.ResolveName(Messages.CI(), izabrani.Id.ToString()), Messages.aS(), true,
@@ -793,7 +793,7 @@ namespace Alarms
                             SyncService.Instance.NotifyChannelChanged();
                         }
 
-                        zadnjiSjeme = sjeme;
+                        zadnjiSpremljeni = spremljeni;
                         zadnji = izabrani.Id;
                         zadnjiMod = mod;
                         // A change resets the backoff, so a new channel or mode is tried at once
@@ -809,12 +809,11 @@ namespace Alarms
                     if (!izabrani.ImaStream || mod == Messages.cI())
                     {
                         if (BassAudioPlayer.Instance.StanjeStreama.HasValue)
-                            BassAudioPlayer.Instance.StopStream(MediaPlayer.FadeMs > 0 ? MediaPlayer.FadeMs : 2000);
+                            BassAudioPlayer.Instance.StopStream(MediaPlayer.FadeMs > 0 ? MediaPlayer.FadeMs : MediaPlayer.UtisajMs);
                         Obavijesti(false);
                         StreamAktivan = false;
 
-                        string fajl = izabrani.ImaListu ? izabrani.Name + Messages.cY() : izabrani.Name + Messages.cx();
-                        Status = fajl;
+                        Status = izabrani.ImaListu ? izabrani.Name + Messages.cY() : izabrani.Name + Messages.cx();
                     }
                     else
                     {
@@ -907,9 +906,9 @@ namespace Alarms
         /// setting comes first, then the platform's StreamHost, and exceptions from the platform
         /// lookup are ignored.
         /// </summary>
-        internal static string ResolveStreamUrl(Channel g)
+        internal static string ResolveStreamUrl(Channel kanal)
         {
-            string puno = g.StreamUrl;
+            string puno = kanal.StreamUrl;
             string host = ParentalLock.ReadSetting(Messages.Cj());
 
             if (string.IsNullOrWhiteSpace(host))
@@ -937,18 +936,18 @@ namespace Alarms
         /// Logs the track heard on a stream, at most once per item. Probni channels and ids &lt;= 0
         /// are never logged.
         /// </summary>
-        static void Obavijesti(Channel g, string naslovPjesme)
+        static void Obavijesti(Channel kanal, string naslovPjesme)
         {
-            if (g.Probni || g.Id <= 0)
+            if (kanal.Probni || kanal.Id <= 0)
                 return;
 
             try
             {
                 DateTime sada = ClockSync.Sada;
-                string oznaka = ArchiveCatalog.ChannelLabel(g.Id);
+                string oznaka = ArchiveCatalog.ChannelLabel(kanal.Id);
                 DateTime? planOd = PlaylistStore.GetLastWriteTime(1, oznaka);
 
-                string planKljuc = g.Id + Messages.l() + planOd?.Ticks;
+                string planKljuc = kanal.Id + Messages.l() + planOd?.Ticks;
                 if (planKljuc != _streamListaKljuc)
                 {
                     _streamLista = planOd.HasValue ? PlaylistStore.LoadPlaylist(1, oznaka) : null;
@@ -958,12 +957,12 @@ namespace Alarms
                 // Stavke are in time order.
                 PlaylistStore.PlaylistItem planZadnji = _streamLista?.Stavke.LastOrDefault(st => st.Pocetak <= sada);
 
-                string kolit;
+                string kljucStavke;
                 DateTime pocetak;
                 int fileId;
                 if (planZadnji != null)
                 {
-                    kolit = g.Id + Messages.l() + planZadnji.Pocetak.Ticks + Messages.l() + planZadnji.FileId;
+                    kljucStavke = kanal.Id + Messages.l() + planZadnji.Pocetak.Ticks + Messages.l() + planZadnji.FileId;
                     pocetak = planZadnji.Pocetak;
                     fileId = planZadnji.FileId;
                 }
@@ -971,7 +970,7 @@ namespace Alarms
                 {
                     if (string.IsNullOrWhiteSpace(naslovPjesme))
                         return;
-                    kolit = g.Id + Messages.l() + naslovPjesme;
+                    kljucStavke = kanal.Id + Messages.l() + naslovPjesme;
                     // Without a playlist item the stream title identifies the track, and the start
                     // is cut to whole seconds: 10,000,000 ticks is one second, so 12:00:05.73
                     // becomes 12:00:05.
@@ -981,7 +980,7 @@ namespace Alarms
 
                 // The stored key is the last item logged, so the same item seen on later passes is
                 // skipped.
-                if (KeyValueStore.Get(Messages.Df()) == kolit)
+                if (KeyValueStore.Get(Messages.Df()) == kljucStavke)
                     return;
 
                 if (string.IsNullOrWhiteSpace(naslovPjesme) && planZadnji != null)
@@ -992,16 +991,16 @@ namespace Alarms
                         return;
                 }
 
-                KeyValueStore.Set(Messages.Df(), kolit);
+                KeyValueStore.Set(Messages.Df(), kljucStavke);
 
-                string putanja = Messages.DG() + naslovPjesme + Messages.n() + fileId;
+                string opis = Messages.DG() + naslovPjesme + Messages.n() + fileId;
 
                 // ActionLog gets an entry only with a player; the plain log line is always
                 // written.
                 if (!DeviceLicense.BezPlejera)
-                    ActionLog.WriteEntry(pocetak, fileId, putanja, g.Id, Messages.cN());
+                    ActionLog.WriteEntry(pocetak, fileId, opis, kanal.Id, Messages.cN());
 
-                Log.LogInfo(Messages.Da() + g.Name + Messages.Dg() + fileId + Messages.DH() + PlayoutChannel.FormatTime(pocetak) + Messages.Dh() + naslovPjesme);
+                Log.LogInfo(Messages.Da() + kanal.Name + Messages.Dg() + fileId + Messages.DH() + PlayoutChannel.FormatTime(pocetak) + Messages.Dh() + naslovPjesme);
             }
             catch (Exception ex)
             {
@@ -1017,10 +1016,10 @@ namespace Alarms
         /// <summary>
         /// Audits a recovery only after at least one failure, then resets the count.
         /// </summary>
-        static void ObavijestiOUspjehu(Channel g)
+        static void ObavijestiOUspjehu(Channel kanal)
         {
             if (_neuspjeliPokusaji > 0)
-                AuditLog.Append(Messages.cN(), Messages.Di(), Messages.DJ(), Messages.aS(), true, g.Name);
+                AuditLog.Append(Messages.cN(), Messages.Di(), Messages.DJ(), Messages.aS(), true, kanal.Name);
 
             _neuspjeliPokusaji = 0;
             StreamAktivan = true;
@@ -1030,7 +1029,7 @@ namespace Alarms
         /// Counts the failure and sets the next pause: 1 gives 10 s, 2 gives 20, 3 gives 40, and
         /// any later failure 60 s. Only the first failure of a run is audited.
         /// </summary>
-        static void OdlozitiPokusaj(Channel g, string mod)
+        static void OdlozitiPokusaj(Channel kanal, string mod)
         {
             _neuspjeliPokusaji++;
 
@@ -1044,21 +1043,21 @@ namespace Alarms
 
             if (_neuspjeliPokusaji == 1)
                 AuditLog.Append(Messages.cN(), Messages.DJ(), Messages.Di(), Messages.aS(), true,
-                    g.Name + Messages.Dj() + mod + (mod == Messages.cs() && g.ImaListu ? Messages.Dk() : Messages.DK()));
+                    kanal.Name + Messages.Dj() + mod + (mod == Messages.cs() && kanal.ImaListu ? Messages.Dk() : Messages.DK()));
 
             StreamAktivan = false;
 
             // In mode Messages.cs() with a channel that has ImaListu, local playout is released
             // while the stream is down. Otherwise it stays paused with the Messages.DM() text.
-            if (mod == Messages.cs() && g.ImaListu)
+            if (mod == Messages.cs() && kanal.ImaListu)
             {
                 Obavijesti(false);
-                Status = g.Name + Messages.DL() + _pauzaPokusaja + Messages.Dl();
+                Status = kanal.Name + Messages.DL() + _pauzaPokusaja + Messages.Dl();
             }
             else
             {
                 Obavijesti(true, Messages.DM());
-                Status = g.Name + Messages.Dm() + _pauzaPokusaja + Messages.Dl();
+                Status = kanal.Name + Messages.Dm() + _pauzaPokusaja + Messages.Dl();
             }
         }
 
@@ -1066,10 +1065,10 @@ namespace Alarms
         /// Applies the same paused flag and text to both Music and Dzinglovi so that they stay in
         /// step.
         /// </summary>
-        static void Obavijesti(bool naSrafvu, string uTekstu = null)
+        static void Obavijesti(bool pauziraj, string razlog = null)
         {
-            PlayoutChannel.Music.SetPaused(naSrafvu, uTekstu);
-            PlayoutChannel.Dzinglovi.SetPaused(naSrafvu, uTekstu);
+            PlayoutChannel.Music.SetPaused(pauziraj, razlog);
+            PlayoutChannel.Dzinglovi.SetPaused(pauziraj, razlog);
         }
 
         /// <summary>

@@ -4,7 +4,7 @@
  * commands go through ApplyLockState, which refuses locked commands and otherwise stores the
  * value, sets that flag and audits real changes. Remote state arrives through UpdateState, which
  * updates the lock flag and applies the value when it is newer after clock correction, or when
- * zakljucaj is false. GetSnapshot lists flagged, unlocked commands and ClearFlags resets them.
+ * korisnikMijenja is false. GetSnapshot lists flagged, unlocked commands and ClearFlags resets them.
  * TryUnlock checks a hashed stop PIN against a shared failure counter and lockout time, and
  * Promijenjeno tells listeners which command changed.
  */
@@ -74,11 +74,11 @@ public static class ParentalLock
             if (DateTime.Now < _pinZakljucanDo) { poruka = Messages.Cc(); return false; }
             if (!ImaPin) { poruka = Messages.CD(); return false; }
 
-            var pozicija = 0;
+            var plejerId = 0;
             // A missing platform, a null player or a throwing call all fall back to id 0, which
             // must match the id used when the stored hash was made.
-            try { pozicija = Application.Platforma?.GetSettings()?.PlayerId ?? 0; } catch { }
-            var hash = HashPin(pozicija, (unos ?? Messages.L()).Trim());
+            try { plejerId = Application.Platforma?.GetSettings()?.PlayerId ?? 0; } catch { }
+            var hash = HashPin(plejerId, (unos ?? Messages.L()).Trim());
             // The stored hash is trimmed and compared ignoring case, so an uppercase or padded
             // stored value still matches.
             if (string.Equals(hash, ReadSetting(Messages.CC())?.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -183,7 +183,7 @@ public static class ParentalLock
         catch (Exception ex) { Log.LogException(Messages.Cm(), ex); }
     }
 
-    public static void UpdateState(string komanda, string vrijednost, DateTime posiljaocVrijeme, string izvor, bool zakljucaj)
+    public static void UpdateState(string komanda, string vrijednost, DateTime posiljaocVrijeme, string izvor, bool korisnikMijenja)
     {
         // Commands are matched in uppercase, so " kanal " and "KANAL" use the same keys.
         komanda = (komanda ?? Messages.L()).Trim().ToUpperInvariant();
@@ -193,33 +193,33 @@ public static class ParentalLock
         if (komanda.Length == 0) return;
 
         var staraZakljucaj = KeyValueStore.Get(Messages.bz() + komanda + Messages.Ce());
-        // zakljucaj true stores Messages.q() and false stores Messages.CF(); IsLocked treats only
+        // korisnikMijenja true stores Messages.q() and false stores Messages.CF(); IsLocked treats only
         // Messages.CF() as locked.
-        var noviZakljucaj = zakljucaj ? Messages.q() : Messages.CF();
+        var noviZakljucaj = korisnikMijenja ? Messages.q() : Messages.CF();
         if (staraZakljucaj != noviZakljucaj)
         {
             KeyValueStore.Set(Messages.bz() + komanda + Messages.Ce(), noviZakljucaj);
-            Log.LogInfo(Messages.Cf() + komanda + Messages.p() + (zakljucaj ? Messages.CO() : Messages.Cn()));
+            Log.LogInfo(Messages.Cf() + komanda + Messages.p() + (korisnikMijenja ? Messages.CO() : Messages.Cn()));
             // No audit entry is written the first time a command's flag is stored.
             if (staraZakljucaj != null)
                 AuditLog.Append(komanda + Messages.Co(), staraZakljucaj == Messages.CF() ? Messages.Cp() : Messages.CP(),
-                    zakljucaj ? Messages.CP() : Messages.Cp(), Messages.CQ(), true, null);
+                    korisnikMijenja ? Messages.CP() : Messages.Cp(), Messages.CQ(), true, null);
         }
 
         // The sender's time is shifted into local time; for example, with an Odstupanje of 3
         // seconds, 12:00:03 is stored as 12:00:00, and GetSnapshot adds the 3 seconds back.
-        DateTime sad = posiljaocVrijeme - ClockSync.Odstupanje;
+        DateTime lokalnoVrijeme = posiljaocVrijeme - ClockSync.Odstupanje;
         bool primljeno = KeyValueStore.Get(Messages.bz() + komanda + Messages.Ch()) == Messages.CF();
-        // With zakljucaj false the value is taken regardless of age; with it true the value must
+        // With korisnikMijenja false the value is taken regardless of age; with it true the value must
         // be newer than the stored one and the command must not carry the Messages.CF() flag.
-        if ((sad > ReadTimestamp(komanda) && !(primljeno && zakljucaj)) || !zakljucaj)
+        if ((lokalnoVrijeme > ReadTimestamp(komanda) && !(primljeno && korisnikMijenja)) || !korisnikMijenja)
         {
             // A value equal to the stored one is still written when no timestamp exists yet, so
             // the first sync always records time and source.
             if (ReadSetting(komanda) != (vrijednost ?? Messages.L()) || (ReadTimestamp(komanda) == DateTime.MinValue))
             {
                 var stara = ReadSetting(komanda);
-                Primijeni(komanda, vrijednost, sad, izvor ?? Messages.CQ());
+                Primijeni(komanda, vrijednost, lokalnoVrijeme, izvor ?? Messages.CQ());
                 if ((stara ?? Messages.L()) != (vrijednost ?? Messages.L()))
                     AuditLog.Append(komanda, ResolveName(komanda, stara), ResolveName(komanda, vrijednost),
                         string.IsNullOrEmpty(izvor) ? Messages.CQ() : izvor, true, Messages.Cq());
