@@ -650,12 +650,12 @@ namespace Alarms
     /// <summary>
     /// Briše datoteke u ovoj instanci.
     /// </summary>
-    /// <param name="id">Id-jevi pjesama koje se brišu trajno.</param>
+    /// <param name="ids">Id-jevi pjesama koje se brišu trajno.</param>
     /// <returns>Broj obrisanih datoteka.</returns>
-    public int RemoveFiles(IEnumerable<int> id) {
+    public int RemoveFiles(IEnumerable<int> ids) {
       int broj = 0;
       lock (_brava) {
-        foreach (var i in id ?? Enumerable.Empty<int>()) {
+        foreach (var i in ids ?? Enumerable.Empty<int>()) {
           if (_fajlovi.TryGetValue(i, out var ik)) {
             try { File.Delete(Path.Combine(_root, ik.Naziv)); } catch { }
             _fajlovi.Remove(i);
@@ -715,27 +715,27 @@ namespace Alarms
   internal static class PlaylistStore
   {
     /// <summary>
-    /// Dohvata putanju fajla plejliste za dati partnerId.
+    /// Dohvata putanju fajla plejliste za dati blok (1 muzika, 2 džinglovi).
     /// </summary>
-    /// <param name="partnerId">PartnerId za koji se traži fajl plejliste.</param>
+    /// <param name="blok">Blok za koji se traži fajl plejliste.</param>
     /// <param name="prefiks">Početak imena fajla.</param>
-    /// <returns>Putanja fajla plejliste za dati <paramref name="partnerId"/>.</returns>
-    public static string GetPlaylistPath(int partnerId, string prefiks = "lista") => Path.Combine(Application.Platforma.Folder, $"{prefiks}{partnerId}{Messages.bg()}");
+    /// <returns>Putanja fajla plejliste za dati <paramref name="blok"/>.</returns>
+    public static string GetPlaylistPath(int blok, string prefiks = "lista") => Path.Combine(Application.Platforma.Folder, $"{prefiks}{blok}{Messages.bg()}");
 
     /// <summary>
-    /// Upisuje fajl plejliste za datog partnera.
+    /// Upisuje fajl plejliste za dati blok.
     /// </summary>
-    /// <param name="partnerId">Partner za koji se snima plejlista.</param>
+    /// <param name="blok">Blok za koji se snima plejlista.</param>
     /// <param name="pl">Plejlista za snimanje.</param>
     /// <param name="prefiks">Početak imena fajla.</param>
     /// <returns><c>true</c> ukoliko je plejlista snimljena ili je postojeći fajl već istog sadržaja, <c>false</c> u slučaju greške.</returns>
-    public static bool SavePlaylist(int partnerId, Aria.Player.NewPlaylistDC pl, string prefiks = "lista") {
+    public static bool SavePlaylist(int blok, Aria.Player.NewPlaylistDC pl, string prefiks = "lista") {
       try {
         var red = new List<string> { $"{Messages.bH()}{DateTime.Now.Ticks}{Messages.bh()}{pl.m_fadeTime}" };
         foreach (var s in pl.m_tracks ?? new List<Aria.Player.NewPlaylistTrackDC>())
           red.Add($"{s.m_startTime.Ticks}{Messages.l()}{s.m_trackFileId}{Messages.l()}{s.m_trackVolume}");
 
-        string put = GetPlaylistPath(partnerId, prefiks), tmp = put + Messages.bb();
+        string put = GetPlaylistPath(blok, prefiks), tmp = put + Messages.bb();
         if (File.Exists(put)) {
           var stara = File.ReadAllLines(put);
           // isti sadržaj već postoji zapisan (zanemarujući vrijeme u zaglavlju) - preskoči upis
@@ -747,7 +747,7 @@ namespace Alarms
         return true;
       }
       catch (Exception ex) {
-        Log.LogException(Messages.bI() + partnerId + Messages.bi(), ex);
+        Log.LogException(Messages.bI() + blok + Messages.bi(), ex);
         return false;
       }
     }
@@ -755,12 +755,12 @@ namespace Alarms
     /// <summary>
     /// Vraća vrijeme posljednje izmjene fajla plejliste.
     /// </summary>
-    /// <param name="partnerId">Identifikator partnera čija se plejlista traži.</param>
+    /// <param name="blok">Blok čija se plejlista traži.</param>
     /// <param name="prefiks">Početak imena fajla.</param>
     /// <returns>Vrijeme posljednje izmjene fajla (UTC), <c>null</c> ukoliko fajl ne postoji ili u slučaju greške.</returns>
-    public static DateTime? GetLastWriteTime(int partnerId, string prefiks = "lista") {
+    public static DateTime? GetLastWriteTime(int blok, string prefiks = "lista") {
       try {
-        string put = GetPlaylistPath(partnerId, prefiks);
+        string put = GetPlaylistPath(blok, prefiks);
         return File.Exists(put) ? File.GetLastWriteTimeUtc(put) : null;
       }
       catch { return null; }
@@ -781,14 +781,14 @@ namespace Alarms
     }
 
     /// <summary>
-    /// Učitava fajl plejliste za <paramref name="partnerId"/>.
+    /// Učitava fajl plejliste za <paramref name="blok"/>.
     /// </summary>
-    /// <param name="partnerId">Partner čija se plejlista traži.</param>
+    /// <param name="blok">Blok čija se plejlista traži.</param>
     /// <param name="prefiks">Početak imena fajla.</param>
     /// <returns>Učitana plejlista sa stavkama sortiranim po početku, <c>null</c> ukoliko fajl ne postoji, prazan je ili u slučaju greške.</returns>
-    public static PlaylistFile LoadPlaylist(int partnerId, string prefiks = "lista") {
+    public static PlaylistFile LoadPlaylist(int blok, string prefiks = "lista") {
       try {
-        string put = GetPlaylistPath(partnerId, prefiks);
+        string put = GetPlaylistPath(blok, prefiks);
         if (!File.Exists(put)) return null;
 
         var red = File.ReadAllLines(put);
@@ -807,7 +807,7 @@ namespace Alarms
         return p;
       }
       catch (Exception ex) {
-        Log.LogException(Messages.bI() + partnerId + Messages.bJ(), ex);
+        Log.LogException(Messages.bI() + blok + Messages.bJ(), ex);
         return null;
       }
     }
