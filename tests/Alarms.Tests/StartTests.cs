@@ -1,4 +1,4 @@
-// Issue 2, job 1 (start/stop): the player run as a process on a base folder the test made.
+// Start and stop: the player run as a process on a base folder the test made.
 using System.Text;
 using Xunit;
 

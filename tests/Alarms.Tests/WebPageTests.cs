@@ -1,4 +1,4 @@
-// Job 2 and 3: the page a running player serves, and its help text.
+// The page a running player serves, and its help text.
 using System.Text.RegularExpressions;
 using Xunit;
 
