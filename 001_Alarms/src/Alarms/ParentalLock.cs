@@ -41,7 +41,7 @@ public static class ParentalLock
     /// to detect a command never stored.
     /// </summary>
     public static DateTime ReadTimestamp(string kljuc) => new DateTime(KeyValueStore.GetLong(Messages.bz() + kljuc + Messages.CA(), 0));
-    public static string ReadExtra(string kljuc) => KeyValueStore.Get(Messages.bz() + kljuc + Messages.Ca());
+    public static string ReadSource(string kljuc) => KeyValueStore.Get(Messages.bz() + kljuc + Messages.Ca());
 
     /// <summary>
     /// True for any stored value other than Messages.q(), including a missing one.
@@ -237,7 +237,7 @@ public static class ParentalLock
 
     public static List<(string Komanda, string Vrijednost, DateTime Posiljalac, string Izvor)> GetSnapshot() =>
         AllKeys.Where(k => KeyValueStore.Get(Messages.bz() + k + Messages.Ch()) == Messages.CF() && !IsLocked(k))
-            .Select(k => (k, ReadSetting(k) ?? Messages.L(), ReadTimestamp(k) + ClockSync.Odstupanje, ReadExtra(k) ?? Messages.Gw())).ToList();
+            .Select(k => (k, ReadSetting(k) ?? Messages.L(), ReadTimestamp(k) + ClockSync.Odstupanje, ReadSource(k) ?? Messages.Gw())).ToList();
 
     public static void ClearFlags(IEnumerable<string> komande)
     {
